@@ -189,8 +189,7 @@ internal static partial class Modificari
                 // The non-null assertion relies on DescrieModel having already rejected a level
                 // with nothing above it.
                 var la = NivelulDeSus(etaje, de)!;
-                o.Guid = ScariForma.Construieste(doc, de, (Level)doc.GetElement(la.Id), PunctePlan(p, "puncte", de.Elevation),
-                    D(p, "latime"), p.TryGetValue("segmente", out var sg) && sg is List<object?> sr ? CamereScara.Valori(sr) : null, atentie);
+                ScaraForma(doc, etaje, o, new Preprocesor());
                 break;
             }
             case "acoperis_pante":

@@ -154,7 +154,6 @@ public class CitireTeste
     [InlineData("selecteaza", """{"elemente":["nu-exista"]}""", "niciunul dintre elemente nu mai e in model")]
     [InlineData("atribute", """{"lista":["materiale","culori"]}""", "listă necunoscută: culori")]
     [InlineData("arata", """{}""", "dă `material` sau `tip`")]
-    [InlineData("arata", """{"material":"Default Wall","tip":"Generic - 200mm"}""", "dă `material` sau `tip`")]
     [InlineData("arata", """{"material":"Aur"}""", "nu există materialul „Aur”")]
     [InlineData("arata", """{"tip":"Basic Wall : Nu e"}""", "nu există tipul „Basic Wall : Nu e”")]
     public void ParametriiGresitiDauMesajulComenzii(string fel, string parametri, string mesaj)

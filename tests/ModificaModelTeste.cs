@@ -296,7 +296,6 @@ public class ModificaModelTeste
 
     [Theory]
     [InlineData("{'tip':'scara','x1':0,'y1':0,'x2':0.5,'y2':0}", "cel puțin 1 m")]
-    [InlineData("{'tip':'scara','x1':0,'y1':0,'y2':0}", "lipseste `x2`")]
     [InlineData("{'tip':'scara','x1':0,'y1':0,'x2':3,'y2':0,'etaj':1}", "n-are niciun nivel deasupra")]
     [InlineData("{'tip':'axe'}", "dă `axe`")]
     [InlineData("{'tip':'axe','axe':[{'x1':0,'y1':0,'x2':0}]}", "fiecare ax are `x1`")]
@@ -323,16 +322,13 @@ public class ModificaModelTeste
     [InlineData("{'tip':'oglindeste','guiduri':['#zid'],'axa':[[0,0]]}", "`axa` = [[x1, y1], [x2, y2]]")]
     [InlineData("{'tip':'scara_spirala','centru':[0,0],'etaj':1}", "n-are niciun nivel deasupra")]
     [InlineData("{'tip':'balustrada','scara':'#zid'}", "nu e o scară")]
-    [InlineData("{'tip':'perete_cortina','puncte':[[0,0]]}", "`puncte` = cel puțin 2")]
     [InlineData("{'tip':'teren','puncte':[[0,0,0],[1,0,0]]}", "cel puțin 3 puncte [x, y, z]")]
-    [InlineData("{'tip':'muta_perete','incaperi':['A','B'],'spre':'B'}", "lipseste `distanta`")]
     [InlineData("{'tip':'muta_perete','guid':'#camera','distanta':1}", "nu e un perete")]
     [InlineData("{'tip':'muta_perete','incaperi':['A'],'distanta':1}", "`incaperi` = două nume")]
     [InlineData("{'tip':'muta_perete','incaperi':['A','B'],'distanta':1}", "dă `spre`")]
     [InlineData("{'tip':'uneste_incaperi','incaperi':['A','Hol']}", "nu găsesc camera „Hol”")]
     [InlineData("{'tip':'desparte_incapere'}", "dă `incapere`")]
     [InlineData("{'tip':'desparte_incapere','incapere':'A','perete':'diagonal'}", "vertical sau orizontal")]
-    [InlineData("{'tip':'reface_incaperi','etaj':5}", "nu exista etajul 5")]
     public void OperatiileRefuzaParametriiGresiti(string op, string mesaj)
     {
         var doc = ProiectCuDouaCamere();

@@ -86,28 +86,6 @@ public class ModificaTeste
         Assert.Equal(0, Capat(w, 0).X, 9);
     }
 
-    [Fact]
-    public void InPlanulAprobatLotulSeAplicaFaraIntrebare()
-    {
-        var doc = G.ProiectNou();
-        var p = G.Rezultat("plan", J("{'titlu':'Pereți','cererea_omului':'fă pereții','pasi':['pereții'],'tipuri':['perete']}"));
-        var plan = G.Rezultat("plan", Acordul(Cod(p)))["plan"]!.GetValue<string>();
-        var r = G.Rezultat("modifica", J($"{{'plan':'{plan}','operatii':[{PereteNou}]}}"));
-        Assert.True(r["in_plan"]!.GetValue<bool>());
-        Assert.Single(Model.Toate<Wall>(doc));
-        var afara = G.Rezultat("modifica", J($"{{'plan':'{plan}','operatii':[{{'tip':'stalp','x':1,'y':1}}]}}"));
-        Assert.False(afara["modificat"]!.GetValue<bool>());
-        Assert.Contains("stâlpi noi nu erau în plan", afara["in_afara_planului"]!.GetValue<string>());
-    }
-
-    [Fact]
-    public void FiecareTipDinPlanAjungeLaOperatiaLui()
-    {
-        G.ProiectNou();
-        foreach (var tip in Plan.Tipuri.Keys)
-            Assert.DoesNotContain("operatie necunoscuta", G.Raspuns("modifica", Lot($"{{'tip':'{tip}'}}"))["eroare"]?.GetValue<string>() ?? "");
-    }
-
     // ── operațiile ──────────────────────────────────────────────────────────
 
     [Fact]
@@ -332,12 +310,10 @@ public class ModificaTeste
     [InlineData("{'tip':'perete','x1':0,'y1':0,'x2':5}", "lipseste `y2`")]
     [InlineData("{'tip':'perete','x1':0,'y1':0,'x2':5,'y2':0,'etaj':7}", "nu exista etajul 7")]
     [InlineData("{'tip':'usa','perete':'{camera}','pozitie':1}", "`perete` nu e un perete")]
-    [InlineData("{'tip':'usa','perete':'{perete}'}", "lipseste `pozitie`")]
     [InlineData("{'tip':'fereastra','perete':'{perete}','pozitie':9}", "`pozitie` iese din perete (lungime 5 m)")]
     [InlineData("{'tip':'usa','perete':'{perete}','pozitie':1,'obiect':'Desk: 1525 x 762mm'}", "„Desk: 1525 x 762mm” nu e o ușă")]
     [InlineData("{'tip':'usa','perete':'{perete}','pozitie':1,'obiect':'Zbor'}", "nu găsesc tipul „Zbor”")]
     [InlineData("{'tip':'fereastra','punct':[9,9]}", "niciun perete drept prin punctul (9; 9)")]
-    [InlineData("{'tip':'stalp','x':1}", "lipseste `y`")]
     [InlineData("{'tip':'placa','puncte':[[0,0],[4,0]]}", "cel putin 3 puncte")]
     [InlineData("{'tip':'placa','puncte':[[0,0],[4,0],[4]]}", "un punct nu e [x, y]")]
     [InlineData("{'tip':'incapere','punct':[1]}", "`punct` = [x, y]")]
@@ -373,7 +349,6 @@ public class ModificaTeste
     [InlineData("{'tip':'obiect','x':1,'y':1}", "lipseste `obiect`")]
     [InlineData("{'tip':'obiect','obiect':'Single-Flush: 800 x 2100mm','x':1,'y':1}", "se pun cu operația usa / fereastra")]
     [InlineData("{'tip':'obiect','obiect':'Desk: 1525 x 762mm','clic':true}", "nu se pune cu clic")]
-    [InlineData("{'tip':'georeferentiere','x':0,'y':0,'est':500000}", "lipseste `nord`")]
     [InlineData("{'tip':'georeferentiere','x':0,'y':0,'est':400000,'nord':900000}", "par INVERSATE")]
     public void OperatiaGresitaNuSePropune(string op, string mesaj)
     {

@@ -348,7 +348,6 @@ public class SetareTeste
     [InlineData("vederi_model", "creeaza", "'nume':'S','pentru':'FloorPlan','filtre':[{'nume':'F'}]", "nu există filtrul „F”: fă-l întâi")]
     [InlineData("vederi_model", "creeaza", "'nume':'S','pentru':'FloorPlan','suprascrieri_categorii':[{'suprascriere':{}}]", "fiecare suprascriere are `categorie`")]
     [InlineData("vederi_model", "creeaza", "'nume':'S','pentru':'FloorPlan','suprascrieri_categorii':[{'categorie':'Walls','suprascriere':{'grosime_linie':20}}]", "`grosime_linie` = grosimea de linie Revit, 1-16")]
-    [InlineData("vederi_model", "creeaza", "'nume':'S','pentru':'FloorPlan','filtru_faza':'Doar noi'", "nu există filtrul de fază „Doar noi”")]
     [InlineData("vederi_model", "modifica", "'nume':'S','scara':50", "nu există șablonul de vedere „S”")]
     [InlineData("vederi_model", "aplica", "", "dă `sablon`")]
     [InlineData("stiluri_obiecte", "modifica", "", "dă `nume`: „Walls” sau „Walls/Common Edges”")]

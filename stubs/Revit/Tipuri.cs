@@ -554,7 +554,6 @@ namespace Autodesk.Revit.DB
         Section,
         SystemBrowser,
         ThreeD,
-        ToString,
         Undefined,
         Walkthrough
     }
@@ -628,9 +627,9 @@ namespace Autodesk.Revit.DB.Structure
 }
 namespace Autodesk.Revit.Exceptions
 {
-    public partial class ApplicationException : System.Exception { public ApplicationException() { } public ApplicationException(string mesaj) : base(mesaj) { } }
-    public partial class ArgumentException : ApplicationException { public ArgumentException() { } public ArgumentException(string mesaj) : base(mesaj) { } }
-    public partial class InvalidOperationException : ApplicationException { public InvalidOperationException() { } public InvalidOperationException(string mesaj) : base(mesaj) { } }
+    public partial class ApplicationException : System.Exception { public ApplicationException(string mesaj) : base(mesaj) { } }
+    public partial class ArgumentException : ApplicationException { public ArgumentException(string mesaj) : base(mesaj) { } }
+    public partial class InvalidOperationException : ApplicationException { public InvalidOperationException(string mesaj) : base(mesaj) { } }
 }
 namespace Autodesk.Revit.UI
 {

@@ -31,7 +31,6 @@ namespace Autodesk.Revit.ApplicationServices
         internal ControlledApplication? _controlata;
 
         public string VersionNumber => Versiune;
-        public string VersionBuild => Build;
 
         /// <summary>Curbele mai scurte de atât nu se pot face în Revit (în picioare).</summary>
         public double ShortCurveTolerance => 0.00256;

@@ -124,9 +124,6 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>Un contur plan (prima buclă; celelalte sunt goluri) extrudat de-a lungul vectorului.</summary>
-        internal static Solid Extrudare(IEnumerable<CurveLoop> bucle, XYZ vector) =>
-            Extrudare(bucle.Select(b => b.Varfuri()).ToList(), vector);
-
         internal static Solid Extrudare(IList<List<XYZ>> bucle, XYZ vector)
         {
             if (bucle.Count == 0 || bucle[0].Count < 3) throw new Autodesk.Revit.Exceptions.ArgumentException("The profile needs at least three points.");

@@ -191,8 +191,6 @@ namespace Autodesk.Revit.DB
         public Element? GetElement(string? uniqueId) =>
             uniqueId == null ? null : _elemente.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
 
-        public Element? GetElement(Reference? r) => r == null ? null : GetElement(r.ElementId);
-
         public ICollection<ElementId> Delete(ElementId id)
         {
             CereModificabil();
@@ -519,8 +517,6 @@ namespace Autodesk.Revit.DB
     public partial class ParameterSet : IEnumerable<Parameter>
     {
         private readonly List<Parameter> _lista = new();
-        public int Size => _lista.Count;
-        public bool IsEmpty => _lista.Count == 0;
         public bool Insert(Parameter p) { if (_lista.Contains(p)) return false; _lista.Add(p); return true; }
         public IEnumerator<Parameter> GetEnumerator() => _lista.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -665,7 +661,7 @@ namespace Autodesk.Revit.DB
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType)
         {
             if (_stiluri.TryGetValue(graphicsStyleType, out var s) && Document.Contine(s)) return s;
-            return _stiluri[graphicsStyleType] = new GraphicsStyle(Document, this, graphicsStyleType);
+            return _stiluri[graphicsStyleType] = new GraphicsStyle(Document, this);
         }
 
         /// <summary>Numele categoriilor interne, ca în Revit.</summary>
@@ -703,7 +699,6 @@ namespace Autodesk.Revit.DB
         private Dictionary<long, string>? _amprente;
         private TransactionStatus? _stare;
 
-        public Transaction(Document doc) : this(doc, "") { }
         public Transaction(Document doc, string nume) { _doc = doc; Name = nume; }
         public string Name { get; set; }
         public bool HasStarted() => _stare == TransactionStatus.Started;
@@ -722,8 +717,6 @@ namespace Autodesk.Revit.DB
             _stare = TransactionStatus.Started;
             return TransactionStatus.Started;
         }
-
-        public TransactionStatus Start(string nume) { Name = nume; return Start(); }
 
         /// <summary>Avertismentele ridicate în tranzacție merg la preprocesor; dacă el cere, totul se anulează.
         /// La sfârșit aplicația anunță ce s-a adăugat, șters și schimbat (DocumentChanged).</summary>

@@ -10,7 +10,6 @@ namespace Autodesk.Revit.DB
         private Action? _refacere;
         private TransactionStatus? _stare;
 
-        public TransactionGroup(Document document) : this(document, "") { }
         public TransactionGroup(Document document, string name) { _doc = document; Name = name; }
 
         public string Name { get; set; }

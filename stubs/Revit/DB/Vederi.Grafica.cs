@@ -241,18 +241,15 @@ namespace Autodesk.Revit.DB
     public partial class GraphicsStyle
     {
         private Category? _categ;
-        private GraphicsStyleType _fel;
 
         /// <summary>Stilul grafic al unei categorii (sau subcategorii), pentru proiecție sau tăietură.</summary>
-        internal GraphicsStyle(Document doc, Category categorie, GraphicsStyleType fel) : this(doc)
+        internal GraphicsStyle(Document doc, Category categorie) : this(doc)
         {
             _categ = categorie;
-            _fel = fel;
             _nume = categorie.Name;
         }
 
         public Category? GraphicsStyleCategory => _categ;
-        public GraphicsStyleType GraphicsStyleType => _fel;
     }
 
     // ---------------- grafica temporară ----------------
@@ -277,9 +274,6 @@ namespace Autodesk.Revit.DB
 
         public static TemporaryGraphicsManager GetTemporaryGraphicsManager(Document doc) =>
             _pe.GetValue(doc, d => new TemporaryGraphicsManager(d));
-
-        /// <summary>Controalele curente, după index (pentru gazda exemplu și teste).</summary>
-        internal IReadOnlyDictionary<int, Control> Controale => _controale;
 
         public int AddControl(InCanvasControlData data, ElementId ownerViewId)
         {

@@ -23,12 +23,6 @@ namespace Autodesk.Revit.UI
         public static ExternalEvent Create(IExternalEventHandler handler) =>
             new(handler ?? throw new Autodesk.Revit.Exceptions.ArgumentException("handler is null"));
 
-        /// <summary>Ridicat și încă nerulat.</summary>
-        public bool IsPending
-        {
-            get { lock (Lacat) return _coada.Contains(this); }
-        }
-
         /// <summary>Pune handler-ul în coada lui Revit; Pending dacă e deja acolo, Denied după Dispose.</summary>
         public ExternalEventRequest Raise()
         {
@@ -136,12 +130,6 @@ namespace Autodesk.Revit.UI
                 if (Stare.DocumentActiv == null) throw new Autodesk.Revit.Exceptions.ArgumentException("The command cannot be posted.");
                 Stare.ComandaPostata = commandId;
             }
-        }
-
-        /// <summary>Gazda / teste: comanda postată care n-a rulat încă.</summary>
-        public RevitCommandId? ComandaPostata
-        {
-            get { lock (Stare.Lacat) return Stare.ComandaPostata; }
         }
 
         /// <summary>Revit „rulează” comanda postată: aici unealta ar aștepta omul; se scrie și se scoate din coadă.</summary>
