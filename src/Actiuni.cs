@@ -33,10 +33,15 @@ static class Actiuni
                          && v.GenLevel != null && v.GenLevel.Id == niv.Id && v.CanBePrinted)
                 .OrderBy(v => v.Name.Length).FirstOrDefault()
             ?? throw new InvalidOperationException("nivelul „" + niv.Nume + "” n-are niciun plan de nivel");
+        return VedereaCaPdf(doc, plansa, "planse", "Plan " + niv.Nume, "planului", "plan_etaj");
+    }
 
-        var dir = Path.Combine(Path.GetTempPath(), "BriveTro", "planse");
+    /// <summary>O vedere ca PDF în %TEMP%\BriveTro\&lt;dosar&gt;, cu numele curățat; răspunsul
+    /// plan_etaj și foaie, cu fișierul pe care îl urcă apoi legătura.</summary>
+    internal static string VedereaCaPdf(Document doc, View vedere, string dosar, string nume, string ce, string comanda)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "BriveTro", dosar);
         Directory.CreateDirectory(dir);
-        var nume = "Plan " + niv.Nume;
         // Characters that are invalid in file names become '_', and the expected path below must
         // use the same cleaned name.
         foreach (var c in Path.GetInvalidFileNameChars()) nume = nume.Replace(c, '_');
@@ -44,15 +49,15 @@ static class Actiuni
         // The old file is removed first, so the existence check after the export proves this
         // export wrote it.
         if (File.Exists(cale)) File.Delete(cale);
-        FaraMarcaje(doc, () => doc.Export(dir, new List<ElementId> { plansa.Id }, new PDFExportOptions
+        FaraMarcaje(doc, () => doc.Export(dir, new List<ElementId> { vedere.Id }, new PDFExportOptions
         {
             FileName = nume, Combine = true,
         }));
-        if (!File.Exists(cale)) throw new IOException("Revit n-a scris PDF-ul planului");
-        Jurnal.Scrie("plan_etaj: „" + plansa.Name + "” ca PDF");
+        if (!File.Exists(cale)) throw new IOException("Revit n-a scris PDF-ul " + ce);
+        Jurnal.Scrie(comanda + ": „" + vedere.Name + "” ca PDF");
         return new JsonScriitor().Obiect().Bool("exportat", true).Cheie("fisiere").Lista()
-            .Obiect().Text("id", plansa.UniqueId).Text("nume", nume + ".pdf").Text("cale", cale).GataObiect()
-            .GataLista().Cheie("erori").Lista().GataLista().Text("vedere", plansa.Name)
+            .Obiect().Text("id", vedere.UniqueId).Text("nume", nume + ".pdf").Text("cale", cale).GataObiect()
+            .GataLista().Cheie("erori").Lista().GataLista().Text("vedere", vedere.Name)
             .GataObiect().ToString();
     }
 

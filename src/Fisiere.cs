@@ -163,7 +163,7 @@ internal static class Fisiere
         // The view gives the import its level, and its centre for centre-to-centre placement.
         if (doc.ActiveView is not ViewPlan vedere || vedere.IsTemplate)
             throw new InvalidOperationException("deschide un plan (vederea activă nu e plan): desenul se pune pe nivelul planului");
-        bool comune = Georeferentiat(doc);
+        bool comune = Georeferentiat(doc.ActiveProjectLocation?.GetProjectPosition(XYZ.Zero));
         var nume = Path.GetFileName(cale);
         if (!Intreaba("Brivetro vrea să importe în proiect desenul:\n" + cale
                       + "\n\nSe pune în planul „" + vedere.Name + "”, "
@@ -198,9 +198,6 @@ internal static class Fisiere
     /// The default shared position (east, north and rotation all 0) means the project was never
     /// georeferenced, and shared placement would have nothing to go by.
     /// </summary>
-    private static bool Georeferentiat(Document doc)
-    {
-        var poz = doc.ActiveProjectLocation?.GetProjectPosition(XYZ.Zero);
-        return poz is not null && (Math.Abs(poz.EastWest) > 1e-9 || Math.Abs(poz.NorthSouth) > 1e-9 || Math.Abs(poz.Angle) > 1e-12);
-    }
+    internal static bool Georeferentiat(ProjectPosition? poz) =>
+        poz is not null && (Math.Abs(poz.EastWest) > 1e-9 || Math.Abs(poz.NorthSouth) > 1e-9 || Math.Abs(poz.Angle) > 1e-12);
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 
@@ -43,25 +42,8 @@ internal static class Foi
         if (!foaie.CanBePrinted)
             throw new InvalidOperationException("foaia de lucru „" + foaie.Name + "” nu se poate tipări");
 
-        var dir = Path.Combine(Path.GetTempPath(), "BriveTro", "foi");
-        Directory.CreateDirectory(dir);
-        var nume = foaie.Name;
-        // Same cleaning as the plans: characters invalid in a file name become '_', and the name
-        // is cut at 100 characters.
-        foreach (var c in Path.GetInvalidFileNameChars()) nume = nume.Replace(c, '_');
-        if (nume.Length > 100) nume = nume[..100];
-        var cale = Path.Combine(dir, nume + ".pdf");
-        // Removed first, so a file found after the export can only come from it.
-        if (File.Exists(cale)) File.Delete(cale);
-        Actiuni.FaraMarcaje(doc, () => doc.Export(dir, new List<ElementId> { foaie.Id }, new PDFExportOptions
-        {
-            FileName = nume, Combine = true,
-        }));
-        if (!File.Exists(cale)) throw new IOException("Revit n-a scris PDF-ul foii de lucru");
-        Jurnal.Scrie("foaie: „" + foaie.Name + "” ca PDF");
-        return new JsonScriitor().Obiect().Bool("exportat", true).Cheie("fisiere").Lista()
-            .Obiect().Text("id", foaie.UniqueId).Text("nume", nume + ".pdf").Text("cale", cale).GataObiect()
-            .GataLista().Cheie("erori").Lista().GataLista().Text("vedere", foaie.Name)
-            .GataObiect().ToString();
+        // The name is cut at 100 characters, as the sheets' file names are.
+        var nume = foaie.Name.Length > 100 ? foaie.Name[..100] : foaie.Name;
+        return Actiuni.VedereaCaPdf(doc, foaie, "foi", nume, "foii de lucru", "foaie");
     }
 }

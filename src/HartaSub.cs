@@ -39,7 +39,7 @@ internal static class HartaSub
             ?? throw new InvalidOperationException("proiectul n-are locație (Project Location)");
         var poz = loc.GetProjectPosition(XYZ.Zero);
         var pozX = loc.GetProjectPosition(XYZ.BasisX * 100);
-        if (Math.Abs(poz.EastWest) < 1e-9 && Math.Abs(poz.NorthSouth) < 1e-9 && Math.Abs(poz.Angle) < 1e-12)
+        if (!Fisiere.Georeferentiat(poz))
             throw new InvalidOperationException("proiectul nu e georeferențiat (coordonatele comune sunt 0, 0): "
                 + "pune-i întâi coordonatele (modifica, georeferentiere), apoi cere harta");
         // The angle of model X from real east; the map, drawn with east along its width, is turned

@@ -1,7 +1,6 @@
 // Stand-in pentru API-ul Revit: exporturile documentului — PDF, DWG/DXF, imagini (PNG), IFC. Fiecare scrie, cu numele
 // pe care le dă Revit, câteva rânduri de text: formatul, vederea și elementele pe care le arată.
 #nullable enable
-using System.Globalization;
 using System.Text;
 
 namespace Autodesk.Revit.DB
@@ -60,12 +59,13 @@ namespace Autodesk.Revit.DB
 
     // ---------------- ce se desenează dintr-o vedere ----------------
 
-    /// <summary>Desenul unei vederi în planul ei: linii și texte, în picioare (la planșe, pe hârtie).</summary>
+    /// <summary>Desenul unei vederi în planul ei, din care se scot marginile: linii și locurile textelor, în picioare
+    /// (la planșe, pe hârtie).</summary>
     internal sealed class Desen
     {
         public readonly List<(double x1, double y1, double x2, double y2)> Linii = new();
-        public readonly List<(double x, double y, double h, string text)> Texte = new();
-        /// <summary>Foaia fixă a unei planșe (lățime, înălțime); null = desenul se încadrează în pagină.</summary>
+        public readonly List<(double x, double y)> Texte = new();
+        /// <summary>Foaia fixă a unei planșe (lățime, înălțime); null = marginile le dau liniile și textele.</summary>
         public (double l, double h)? Foaie;
 
         public void Linie((double x, double y) a, (double x, double y) b) => Linii.Add((a.x, a.y, b.x, b.y));
@@ -89,7 +89,7 @@ namespace Autodesk.Revit.DB
     public partial class View
     {
         /// <summary>Ce arată vederea, proiectat pe planul ei: elementele de model (curbele lor sau cutiile),
-        /// adnotările ei; la planșă, foaia, desenele puse pe ea (cadrul și numele) și ce e desenat pe foaie.</summary>
+        /// adnotările ei; la planșă, foaia, desenele puse pe ea (cadrul și locul numelui) și ce e desenat pe foaie.</summary>
         internal Desen Deseneaza()
         {
             var d = new Desen();
@@ -102,9 +102,9 @@ namespace Autodesk.Revit.DB
                 {
                     if (vp.Cadru() is not { } c) continue;
                     d.Dreptunghi(c.x0, c.y0, c.x1, c.y1);
-                    d.Texte.Add((c.x0, c.y0 - 0.02, 0.01, Document.GetElement(vp.ViewId)?.Name ?? ""));
+                    d.Texte.Add((c.x0, c.y0 - 0.02));
                 }
-                if (l > 0 && h > 0) { d.Foaie = (l, h); d.Dreptunghi(0, 0, l, h); }
+                if (l > 0 && h > 0) d.Foaie = (l, h);
             }
             return d;
         }
@@ -116,16 +116,14 @@ namespace Autodesk.Revit.DB
                 case TextElement t:
                     double h = ((Document.GetElement(t._tip) as TextNoteType)?.Inaltime ?? 2.5 / 304.8) * ScaraAdnotari;
                     var (tx, ty) = InPlan(t._punct);
-                    d.Texte.Add((tx, ty - h, h, t._text));
+                    d.Texte.Add((tx, ty - h));
                     return;
                 case Dimension c when c._linie != null && c._origini.Count > 0:
                     var dir = c._linie.Direction;
                     for (int i = 0; i < c._origini.Count; i++)
                     {
                         d.Linie(InPlan(c._origini[i] - dir * (c._valori[i] / 2)), InPlan(c._origini[i] + dir * (c._valori[i] / 2)));
-                        var (ox, oy) = InPlan(c._origini[i]);
-                        d.Texte.Add((ox, oy, 2.5 / 304.8 * ScaraAdnotari,
-                            c._texte[i].Length > 0 ? c._texte[i] : (c._valori[i] * 304.8).ToString("0", CultureInfo.InvariantCulture)));
+                        d.Texte.Add(InPlan(c._origini[i]));
                     }
                     return;
                 case FilledRegion r:
