@@ -138,7 +138,7 @@ namespace BriveTro.Revit
                 var scor = 0;
                 foreach (var t in cautate)
                 {
-                    var la = Contine(s.NumePliat, t);
+                    var la = Contine(Pliaza(s.S.Name), t);
                     // Numele tipului cântărește cel mai mult, apoi
                     // categoria; cel mai slab, familia.
                     var punct = la == 2 ? 6 : la == 1 ? 4 : 0;

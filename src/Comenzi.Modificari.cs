@@ -219,12 +219,13 @@ internal static partial class Modificari
             case "plansa":
             {
                 string nume = T(p, "nume") ?? throw new ArgumentException("dă `nume` planșei");
-                // The name is checked against sheets already in the project and sheets planned
-                // earlier in this batch. Plansa also compares it with sheet numbers.
+                // The name is checked against sheets already in the project and the names and
+                // numbers of sheets planned earlier in this batch. Plansa also compares it with
+                // sheet numbers.
                 if (Plansa(doc, nume) != null || (_planseNoi?.Contains(nume) ?? false))
                     throw new ArgumentException("există deja planșa „" + nume + "”");
                 string? numar = T(p, "numar");
-                if (numar != null && Plansa(doc, numar) != null)
+                if (numar != null && (Plansa(doc, numar) != null || (_planseNoi?.Contains(numar) ?? false)))
                     throw new ArgumentException("există deja o planșă cu numărul " + numar);
                 string? master = T(p, "master");
                 FamilySymbol? c = Cartus(doc, master);
@@ -239,6 +240,7 @@ internal static partial class Modificari
                 if (master != null && c == null && nou == null)
                     throw new ArgumentException("nu există cartușul „" + master + "” (familie de title block)");
                 _planseNoi?.Add(nume);
+                if (numar != null) _planseNoi?.Add(numar);
                 o.Descriere = "Planșă nouă „" + nume + "”" + (numar != null ? " (" + numar + ")" : "") +
                               (nou != null ? ", cu cartușul nou „" + nou + "”"
                                : c != null ? ", cu cartușul „" + c.FamilyName + " : " + c.Name + "”" : ", fără cartuș (proiectul n-are niciunul)");

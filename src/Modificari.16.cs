@@ -135,6 +135,8 @@ namespace BriveTro.Revit
         private static void DescrieStilLinie(Document doc, Op o)
         {
             var p = GrosimeStilLinie(o.P);
+            p.Remove("grosime_taietura");   // n-are pentru tipurile de linie
+            p.Remove("material");           // liniile de detaliu n-au materiale
             var actiune = Act(o);
             var nume = T(p, "nume") ?? throw new System.ArgumentException("dă `nume` (stilul de linie)");
             var c = StilLinie(doc, nume);

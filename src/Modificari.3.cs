@@ -377,8 +377,9 @@ internal static partial class Modificari
                 // The work plane is vertical through the springing line sv–ss2 and needs a plan
                 // view of the level as its host.
                 var pw = doc.Create.NewReferencePlane2(sv, ss2, sv + XYZ.BasisZ * 10, vp);
-                // The time suffix tells apart planes made at different seconds.
-                pw.Name = "Brivetro boltă " + DateTime.Now.ToString("HHmmss");
+                // The time suffix tells apart planes made at different seconds, the id those made
+                // in the same second.
+                pw.Name = "Brivetro boltă " + DateTime.Now.ToString("HHmmss") + " " + pw.Id.Value;
                 var arc = new CurveArray();
                 arc.Append(Arc.Create(sv, ss2, muh));
                 var tr = TipAcoperis(doc);

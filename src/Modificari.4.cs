@@ -270,16 +270,17 @@ namespace BriveTro.Revit
                 // Repeated requests for the same thickness therefore land on one name.
                 var nume = $"Archa placă {Nr(g * 100)} cm";
                 var existentNume = new FilteredElementCollector(doc).OfClass(typeof(FloorType)).Cast<FloorType>().FirstOrDefault(t => t.Name == nume);
-                // A type that already has this name is returned without creating anything and
-                // without a warning.
+                // A type that already has this name missed the exact search above, so its layers
+                // give another thickness: it is not used, and the current type stays, with a warning.
                 if (existentNume != null)
-                    // tipul „Archa placă …" există deja cu acest nume
-                    { atentie = null; return existentNume.Id; }
-                // Any failure while duplicating or adjusting lands in the empty catch. The current
-                // type is then kept and reported below.
+                    // tipul „Archa placă …" există deja cu acest nume, dar cu altă grosime
+                    { atentie = $"Nu există un tip de placă de {Nr(g)} m („{nume}” are altă grosime): am folosit „{curent.Name}”."; return @implicit; }
+                // Any failure while duplicating or adjusting lands in the catch, which deletes the
+                // half-made copy. The current type is then kept and reported below.
+                FloorType nou = null;
                 try
                 {
-                    var nou = (FloorType)curent.Duplicate(nume);
+                    nou = (FloorType)curent.Duplicate(nume);
                     var cs = nou.GetCompoundStructure();
                     var idx = Enumerable.Range(0, cs.LayerCount).OrderByDescending(i => cs.GetLayerWidth(i)).First();  // stratul cel mai gros
                     // The thickest layer absorbs the whole difference, so the other layers keep
@@ -295,7 +296,7 @@ namespace BriveTro.Revit
                     atentie = $"Tip nou de placă „{nume}”, copiat din „{curent.Name}”.";
                     return nou.Id;
                 }
-                catch { /* tipul nu se poate copia sau regla: rămâne tipul curent */ }
+                catch { /* tipul nu se poate copia sau regla: rămâne tipul curent */ if (nou != null) doc.Delete(nou.Id); }
             }
 
             atentie = $"Nu există un tip de placă de {Nr(g)} m: am folosit „{curent?.Name}”. Pentru altă grosime trebuie un tip nou.";

@@ -96,14 +96,14 @@ internal static partial class Modificari
         var s = (FamilySymbol)baza.Duplicate(nume);
         try
         {
-            if (latime != null) ParamDimensiune(s, true)!.Set(Ft(latime.Value));
-            if (inaltime != null) ParamDimensiune(s, false)!.Set(Ft(inaltime.Value));
+            if (latime != null && !ParamDimensiune(s, true)!.Set(Ft(latime.Value))) throw new ArgumentException("lățimea respinsă");
+            if (inaltime != null && !ParamDimensiune(s, false)!.Set(Ft(inaltime.Value))) throw new ArgumentException("înălțimea respinsă");
             return s;
         }
         catch
         {
-            // If Set throws, the copy is deleted so that no type with the base's sizes is left
-            // under the new name.
+            // If Set throws or refuses the value, the copy is deleted so that no type with the
+            // base's sizes is left under the new name.
             doc.Delete(s.Id);
             return null;
         }

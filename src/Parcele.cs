@@ -425,8 +425,9 @@ namespace BriveTro.Revit
             {
                 _s = s;
                 _stampila = new int[s.Count];
-                // With no segments, _nx stays 0 and Cauta returns at once with nothing added.
-                if (s.Count == 0) { _start = new int[1]; _item = new int[0]; _ny = _nx = 0; return; }
+                // With no segments, _nx stays 0 and Cauta returns at once with nothing added. The
+                // bounds are left inverted (X1 < X0), so the search skips this grid.
+                if (s.Count == 0) { _start = new int[1]; _item = new int[0]; _ny = _nx = 0; X0 = Y0 = double.MaxValue; X1 = Y1 = double.MinValue; return; }
                 double x0 = double.MaxValue, y0 = double.MaxValue, x1 = double.MinValue, y1 = double.MinValue;
                 foreach (ParceleGraf.Seg g in s)
                 {

@@ -58,7 +58,7 @@ internal static partial class Tamplarie
         if (Are(nume, "double acting", "dublu sens", "swing door")) tipPanel = "double acting";
         else if (Are(nume, "pocket", "in perete")) tipPanel = "pocket";
         else if (Are(nume, "sliding", "glisant", "culisant")) tipPanel = "sliding";
-        else if (Are(nume, "bifold", "bi-fold", "folding", "pliant")) tipPanel = "bifold";
+        else if (Are(nume, "bifold", "bi fold", "folding", "pliant")) tipPanel = "bifold";
         else if (Are(nume, "revolving", "rotativ")) tipPanel = "revolving";
 
         // Ușă dublă batantă: două panouri IFC de câte o jumătate, stânga și dreapta.
@@ -85,13 +85,13 @@ internal static partial class Tamplarie
     private static void Fereastra(JsonScriitor w, string nume)
     {
         int enumOp;
-        // The order of checks matters. "oscilobatant" contains "batant", so tilt must be tested
-        // before casement.
+        // The order of checks matters. "oscilobatant" and "rabatant" contain "batant", so tilt
+        // and awning must be tested before casement.
         if (Are(nume, "double hung", "single hung", "ghilotina")) enumOp = 10;
         else if (Are(nume, "sliding", "glisant", "culisant")) enumOp = 9;
         else if (Are(nume, "tilt", "oscilobatant")) enumOp = 3;
-        else if (Are(nume, "casement", "batant")) enumOp = 1;
         else if (Are(nume, "awning", "top hung", "rabatant")) enumOp = 6;
+        else if (Are(nume, "casement", "batant")) enumOp = 1;
         else if (Are(nume, "hopper", "bottom hung", "basculant")) enumOp = 5;
         else if (Are(nume, "pivot")) enumOp = 8;
         else if (Are(nume, "fixed", "fix ", " fix", "fixa")) enumOp = 12;

@@ -110,6 +110,11 @@ public class CitireTeste
         Assert.Equal(12, D(fer["parametri"]!["ifc_WindowPanel"]![2]));
         Assert.Equal("Glass", S(fer["parametri"]!["gs_glass_mat"]));
         Assert.Equal(0.05, D(fer["parametri"]!["gs_frame_width"]), 4);
+        // „rabatant” conține „batant”: fereastra rabatantă deschide tot sus (6), nu batant (1)
+        var fereastra = (FamilyInstance)p.Usa.Document.GetElement(S(fer["guid"]));
+        Model.InTranzactie(p.Usa.Document, () => fereastra.Symbol.Name = "Rabatant");
+        var rab = g.Rezultat("elemente", """{"doar_selectia":false,"tipuri":["ferestre"],"etaj":0,"tamplarie":true}""")["elemente"]![0]!;
+        Assert.Equal(6, D(rab["parametri"]!["ifc_WindowPanel"]![2]));
 
         var z = g.Rezultat("elemente", $$"""{"guiduri":["{{p.Pereti[1].UniqueId}}","nu-exista"]}""");
         Assert.Equal("guiduri", S(z["sursa"]));

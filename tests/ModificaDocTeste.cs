@@ -131,6 +131,9 @@ public class ModificaDocTeste
         Assert.Equal(6, M(plan.CropBox.Max.X - plan.CropBox.Min.X), 6);
         Assert.Equal(4, M(plan.CropBox.Max.Y - plan.CropBox.Min.Y), 6);
         Assert.Contains("există deja o planșă cu numărul A01", Refuz("{'tip':'plansa','nume':'Alta','numar':'A01'}"));
+        // desenul găsește după număr și planșa făcută mai devreme în același lot
+        Assert.NotNull(G.Rezultat("modifica", Json("{'operatii':[{'tip':'plansa','nume':'Fatade','numar':'A02'}," +
+            "{'tip':'desen','plansa':'A02','vedere':{'tip':'etaj','etaj':0}}]}"))["propunere"]);
     }
 
     [Fact]
@@ -165,6 +168,7 @@ public class ModificaDocTeste
     [InlineData("{'tip':'plansa','numar':'A9'}", "dă `nume` planșei")]
     [InlineData("{'tip':'plansa','nume':'P','master':'Nu e'}", "nu există cartușul „Nu e”")]
     [InlineData("{'tip':'plansa','nume':'P'},{'tip':'plansa','nume':'p'}", "există deja planșa „p”")]
+    [InlineData("{'tip':'plansa','nume':'P','numar':'A9'},{'tip':'plansa','nume':'Q','numar':'a9'}", "există deja o planșă cu numărul a9")]
     [InlineData("{'tip':'desen','vedere':{'tip':'etaj','etaj':0}}", "dă `plansa`")]
     [InlineData("{'tip':'desen','plansa':'Nu e','vedere':{'tip':'etaj','etaj':0}}", "nu există planșa „Nu e”")]
     [InlineData("{'tip':'cartus','format':'A7'}", "`format` = A0, A1, A2, A3 sau A4")]

@@ -132,6 +132,16 @@ public class ModificaTeste
         Assert.Equal(12, Par(f, BuiltInParameter.HOST_AREA_COMPUTED) * Model.Ft, 6);
         Assert.Equal(0.25, ((FloorType)doc.GetElement(f.GetTypeId())).GetCompoundStructure()!.GetWidth() * Model.Ft, 6);
         Assert.Equal(0.1, Par(f, BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM), 6);
+        // un tip care are numele grosimii, dar alte straturi, nu se ia: rămâne tipul curent, cu avertisment
+        var strain = Model.InTranzactie(doc, () =>
+        {
+            var t = (FloorType)((FloorType)doc.GetElement(doc.GetDefaultElementTypeId(ElementTypeGroup.FloorType))).Duplicate("Archa placă 35 cm");
+            t.SetCompoundStructure(CompoundStructure.CreateSingleLayerCompoundStructure(MaterialFunctionAssignment.Structure, 0.1 / Model.Ft, ElementId.InvalidElementId));
+            return t;
+        });
+        var a = G.Aplica("{'tip':'placa','puncte':[[0,0],[4,0],[4,3]],'grosime':0.35}")[0];
+        Assert.NotEqual(strain.Id, El<Floor>(doc, a).GetTypeId());
+        Assert.Contains("Nu există un tip de placă de 0,35 m", a!["atentie"]!.GetValue<string>());
     }
 
     [Fact]
