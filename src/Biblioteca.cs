@@ -136,9 +136,10 @@ namespace BriveTro.Revit
                     continue;
                 }
                 var scor = 0;
+                var tipPliat = Pliaza(s.S.Name);
                 foreach (var t in cautate)
                 {
-                    var la = Contine(Pliaza(s.S.Name), t);
+                    var la = Contine(tipPliat, t);
                     // Numele tipului cântărește cel mai mult, apoi
                     // categoria; cel mai slab, familia.
                     var punct = la == 2 ? 6 : la == 1 ? 4 : 0;

@@ -129,14 +129,15 @@ namespace BriveTro.Revit
             // integer or 0.5 is ignored.
             if (d.TryGetValue("grosime", out var o) && o is double g && g >= 1)
                 d["grosime_proiectie"] = o;
+            // Both describing and applying go through here, so neither sees these two keys.
+            d.Remove("grosime_taietura");   // n-are pentru tipurile de linie
+            d.Remove("material");           // liniile de detaliu n-au materiale
             return d;
         }
 
         private static void DescrieStilLinie(Document doc, Op o)
         {
             var p = GrosimeStilLinie(o.P);
-            p.Remove("grosime_taietura");   // n-are pentru tipurile de linie
-            p.Remove("material");           // liniile de detaliu n-au materiale
             var actiune = Act(o);
             var nume = T(p, "nume") ?? throw new System.ArgumentException("dă `nume` (stilul de linie)");
             var c = StilLinie(doc, nume);
@@ -164,8 +165,6 @@ namespace BriveTro.Revit
         private static void AplicaStilLinie(Document doc, Op o)
         {
             var p = GrosimeStilLinie(o.P);
-            p.Remove("grosime_taietura");   // n-are pentru tipurile de linie
-            p.Remove("material");           // liniile de detaliu n-au materiale
             var nume = T(p, "nume");
             var c = Act(o) == "creeaza"
                 ? doc.Settings.Categories.NewSubcategory(CategoriaLinii(doc), nume)
