@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BriveTro.Revit.Teste;
 
-/// <summary>Comenzile care citesc modelul, selectează și marchează (issue #5), rulate prin legătură.</summary>
+/// <summary>Comenzile care citesc modelul, selectează și marchează, rulate prin legătură.</summary>
 public class CitireTeste
 {
     /// <summary>Proiectul comun: camera 6×4 m cu placa ei, o ușă, o fereastră, o încăpere, un text;

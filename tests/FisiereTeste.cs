@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BriveTro.Revit.Teste;
 
-/// <summary>Comenzile care scriu, deschid sau trimit fișiere (issue #6).</summary>
+/// <summary>Comenzile care scriu, deschid sau trimit fișiere.</summary>
 public class FisiereTeste : IDisposable
 {
     private static readonly Gazda G = Gazda.Una;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BriveTro.Revit.Teste;
 
-/// <summary>Operațiile de documentație, adnotare și vedere ale lui `modifica` (issue #8): propuse, aprobate în
+/// <summary>Operațiile de documentație, adnotare și vedere ale lui `modifica`: propuse, aprobate în
 /// chat, apoi citite din proiectul stand-in.</summary>
 public class ModificaDocTeste
 {

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.ApplicationServices
 
         internal Application() { lock (_salvate) _curenta ??= this; }
 
-        /// <summary>Partea de interfață a aplicației (o leagă helper-ul „ui” când le face pe amândouă).</summary>
+        /// <summary>Partea de interfață a aplicației: o leagă constructorul lui ControlledApplication.</summary>
         internal ControlledApplication? _controlata;
 
         public string VersionNumber => Versiune;
@@ -142,30 +142,26 @@ namespace Autodesk.Revit.ApplicationServices
             AnuntaInchis(doc);
         }
 
-        /// <summary>Partea „ui” anunță pe ControlledApplication.DocumentClosed (cu expeditorul această aplicație).</summary>
+        /// <summary>Partea de interfață anunță pe ControlledApplication.DocumentClosed (cu expeditorul această aplicație).</summary>
         partial void AnuntaInchis(Document doc);
 
         private enum Sablon { Proiect, Familie }
 
-        /// <summary>Conținutul șablonului: partea fiecărui helper, cu modificările permise cât se face.</summary>
+        /// <summary>Conținutul șablonului: construcțiile (doar la proiect), familiile și vederile, cu modificările permise cât se face.</summary>
         private static void Umple(Document doc, Sablon fel)
         {
             doc._niveluri++;
             try
             {
-                if (fel == Sablon.Proiect) SablonModelA(doc);
-                SablonNucleu(doc);
-                SablonGeo(doc);
-                SablonModelB(doc);
+                if (fel == Sablon.Proiect) SablonConstructii(doc);
+                SablonFamilii(doc);
                 SablonVederi(doc);
             }
             finally { doc._niveluri--; }
         }
 
-        static partial void SablonModelA(Document doc);
-        static partial void SablonNucleu(Document doc);
-        static partial void SablonGeo(Document doc);
-        static partial void SablonModelB(Document doc);
+        static partial void SablonConstructii(Document doc);
+        static partial void SablonFamilii(Document doc);
         static partial void SablonVederi(Document doc);
     }
 

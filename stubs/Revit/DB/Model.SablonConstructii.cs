@@ -7,7 +7,7 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        static partial void SablonModelA(Document doc)
+        static partial void SablonConstructii(Document doc)
         {
             Level.Create(doc, 0);
             AreaVolumeSettings.GetAreaVolumeSettings(doc);

@@ -34,7 +34,7 @@ public static partial class Model
     }
 }
 
-public class CitireDoiTeste
+public class CitireDetaliiTeste
 {
     private static double N(JsonNode? n) => n!.GetValue<double>();
     private static JsonArray L(JsonNode? n) => n!.AsArray();

@@ -9,7 +9,7 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        static partial void SablonModelB(Document doc)
+        static partial void SablonFamilii(Document doc)
         {
             if (doc.IsFamilyDocument) return;
             static double Ft(double m) => m / 0.3048;
