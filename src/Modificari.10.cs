@@ -278,12 +278,12 @@ internal static partial class Modificari
                 var pa = l["a_plan"]; var pb = l["b_plan"];
                 // A missing coordinate becomes -1, so that side simply fails to match. The check
                 // accepts the edge in either direction within 0.05 internal units.
-                double fw = JsonCititor.TryDouble(pa, "x", out var px) ? px / FtMetru : -1;
-                double fy2 = JsonCititor.TryDouble(pa, "y", out var py) ? py / FtMetru : -1;
-                double tw = JsonCititor.TryDouble(pb, "x", out var tx) ? tx / FtMetru : -1;
-                double ty2 = JsonCititor.TryDouble(pb, "y", out var ty) ? ty / FtMetru : -1;
-                return (Math.Abs(fw - a.X) < 0.05 && Math.Abs(fy2 - a.Y) < 0.05 && Math.Abs(tw - b.X) < 0.05 && Math.Abs(ty2 - b.Y) < 0.05)
-                    || (Math.Abs(fw - b.X) < 0.05 && Math.Abs(fy2 - b.Y) < 0.05 && Math.Abs(tw - a.X) < 0.05 && Math.Abs(ty2 - a.Y) < 0.05);
+                double ax = JsonCititor.TryDouble(pa, "x", out var px) ? px / FtMetru : -1;
+                double ay = JsonCititor.TryDouble(pa, "y", out var py) ? py / FtMetru : -1;
+                double bx = JsonCititor.TryDouble(pb, "x", out var tx) ? tx / FtMetru : -1;
+                double by = JsonCititor.TryDouble(pb, "y", out var ty) ? ty / FtMetru : -1;
+                return (Math.Abs(ax - a.X) < 0.05 && Math.Abs(ay - a.Y) < 0.05 && Math.Abs(bx - b.X) < 0.05 && Math.Abs(by - b.Y) < 0.05)
+                    || (Math.Abs(ax - b.X) < 0.05 && Math.Abs(ay - b.Y) < 0.05 && Math.Abs(bx - a.X) < 0.05 && Math.Abs(by - a.Y) < 0.05);
             });
             // Gable points are read in millimetres and converted to internal units. An edge counts
             // as a gable when a point lies within 0.06 m of it.

@@ -48,14 +48,14 @@ internal static partial class Modificari
             scaraId = edit.Start(jos.Id, sus.Id);
             using (Transaction t = new(doc, "Brivetro: rampele"))
             {
-                var gfa = t.GetFailureHandlingOptions();
-                gfa.SetFailuresPreprocessor(avertismente); t.SetFailureHandlingOptions(gfa);
+                var optiuni = t.GetFailureHandlingOptions();
+                optiuni.SetFailuresPreprocessor(avertismente); t.SetFailureHandlingOptions(optiuni);
                 t.Start();
                 // contratreptele împărțite pe rampe după lungimea fiecăreia
                 Stairs scara = (Stairs)doc.GetElement(scaraId);
                 // A stair needs at least two risers even if the type asks for fewer.
                 int contratrepte = Math.Max(2, scara.DesiredRisersNumber);
-                double risca = inaltimeTotala / contratrepte;
+                double inaltimeContratreapta = inaltimeTotala / contratrepte;
                 // Risers are shared out by run length, with at least one per run. The last run
                 // takes the remainder so the total matches. For example, 18 risers over runs of 3
                 // m and 1.5 m gives 12 and 6.
@@ -72,9 +72,9 @@ internal static partial class Modificari
                     fasie.ActualRunWidth = latime;
                     // A failure here is only reported. The run is kept, and e still advances so
                     // later runs stay at their planned heights.
-                    try { fasie.BaseElevation = e; fasie.TopElevation = e + repParte[i] * risca; }
+                    try { fasie.BaseElevation = e; fasie.TopElevation = e + repParte[i] * inaltimeContratreapta; }
                     catch (Exception be) { avertismente.Avertismente.Add($"rampa {i + 1}: {be.Message}"); }
-                    e += repParte[i] * risca;
+                    e += repParte[i] * inaltimeContratreapta;
                     cote.Add(e);
                     fasii.Add(fasie);
                 }
@@ -82,8 +82,8 @@ internal static partial class Modificari
                 // încearcă podestul automat între cele două rampe
                 for (int i = 0; i + 1 < rampe.Count; i++)
                 {
-                    XYZ napoi = Dir(rampe[i].A, rampe[i].B), ieseTreapta = rampe[i].B, intraTreapta = rampe[i + 1].A;
-                    XYZ lateral = new(-napoi.Y, napoi.X, 0);
+                    XYZ inainte = Dir(rampe[i].A, rampe[i].B), ieseTreapta = rampe[i].B, intraTreapta = rampe[i + 1].A;
+                    XYZ lateral = new(-inainte.Y, inainte.X, 0);
                     // Picks the side of the first run that faces the start of the next run, so the
                     // landing grows toward it.
                     XYZ cap = (intraTreapta - ieseTreapta).DotProduct(lateral) >= 0 ? lateral : -lateral;
@@ -91,7 +91,7 @@ internal static partial class Modificari
                     // The rectangle starts half a width behind the run's axis. It is one width
                     // deep along the run and spans the sideways offset plus one width across.
                     XYZ ca = ieseTreapta - cap * (latime / 2);
-                    XYZ va = ca + napoi * latime;
+                    XYZ va = ca + inainte * latime;
                     XYZ va2 = va + cap * (decalaj + latime);
                     XYZ ca2 = ca + cap * (decalaj + latime);
                     // Lifts the outline to the height where run i ends.
@@ -116,8 +116,8 @@ internal static partial class Modificari
         o.Guid = doc.GetElement(scaraId)?.UniqueId;
         // The sizes are read back after commit because Revit may adjust them from what was
         // requested.
-        if (doc.GetElement(scaraId) is Stairs conti)
-            o.Atentie = (o.Atentie + $" Contratreapta {Nr(Comenzi.M(conti.ActualRiserHeight) * 100)} cm, treapta {Nr(Comenzi.M(conti.ActualTreadDepth) * 100)} cm, {conti.ActualRisersNumber} contratrepte"
+        if (doc.GetElement(scaraId) is Stairs scaraFacuta)
+            o.Atentie = (o.Atentie + $" Contratreapta {Nr(Comenzi.M(scaraFacuta.ActualRiserHeight) * 100)} cm, treapta {Nr(Comenzi.M(scaraFacuta.ActualTreadDepth) * 100)} cm, {scaraFacuta.ActualRisersNumber} contratrepte"
                 + ((T(p, "cotitura") ?? "").ToLowerInvariant() == "balansat" ? "; „balansat” iese în Revit ca podest (treptele balansate se fac din Revit)" : "") + ".").Trim();
     }
 

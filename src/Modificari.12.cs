@@ -121,10 +121,10 @@ internal static partial class Modificari
             {
                 var r = Camera(doc, T(p, "incapere") ?? throw new ArgumentException("dă `incapere`"), p.ContainsKey("etaj") ? Etaj(doc, etaje, p) : null);
                 // Missing `perete` means vertical, and the value is matched ignoring case.
-                string capat = (T(p, "perete") ?? "vertical").ToLowerInvariant();
-                if (capat != "vertical" && capat != "orizontal") throw new ArgumentException("`perete` = vertical sau orizontal");
+                string orientare = (T(p, "perete") ?? "vertical").ToLowerInvariant();
+                if (orientare != "vertical" && orientare != "orizontal") throw new ArgumentException("`perete` = vertical sau orizontal");
                 o.Guid = r.UniqueId;
-                o.Descriere = "Desparte „" + NumeCamera(r) + "” cu un perete " + capat
+                o.Descriere = "Desparte „" + NumeCamera(r) + "” cu un perete " + orientare
                     + (D(p, "la") is double la2 ? " la " + Nr(la2) + " m" : " la " + Nr((D(p, "proportie") ?? 0.5) * 100) + "%") + " → două camere";
                 return;
             }

@@ -95,9 +95,9 @@ internal static partial class Modificari
             double d = Cere(p, "distanta");
             // This is the wall's curve length in metres. The reported area change is bounded by
             // distance × this length, so 0.3 m × 5 m gives 1.5 m².
-            double inalt = Comenzi.M(((LocationCurve)perete.Location).Curve.Length);
+            double lungime = Comenzi.M(((LocationCurve)perete.Location).Curve.Length);
             ElementTransformUtils.MoveElement(doc, perete.Id, normala * Ft(d));
-            if (vecina is not null) atentie.Add($"Ariile de dinainte: „{NumeCamera(vecina)}” {Nr(Comenzi.M2(vecina.Area))} m², „{NumeCamera(vecina2)}” {Nr(Comenzi.M2(vecina2.Area))} m²; camera spre care s-a mutat peretele scade cu cel mult {Nr(d * inalt)} m² ({Nr(d)} m × {Nr(inalt)} m), cealaltă crește cu atât. Cifrele exacte: archa_revit_rezumat.");
+            if (vecina is not null) atentie.Add($"Ariile de dinainte: „{NumeCamera(vecina)}” {Nr(Comenzi.M2(vecina.Area))} m², „{NumeCamera(vecina2)}” {Nr(Comenzi.M2(vecina2.Area))} m²; camera spre care s-a mutat peretele scade cu cel mult {Nr(d * lungime)} m² ({Nr(d)} m × {Nr(lungime)} m), cealaltă crește cu atât. Cifrele exacte: archa_revit_rezumat.");
             o.Guid = perete.UniqueId;
         }
 

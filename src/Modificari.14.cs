@@ -31,9 +31,9 @@ internal static partial class Modificari
             scaraId = scope.Start(jos.Id, sus.Id);
             using (var tr = new Transaction(doc, "Brivetro: rampa elicoidală"))
             {
-                var hpoe = tr.GetFailureHandlingOptions();
-                hpoe.SetFailuresPreprocessor(avertismente);
-                tr.SetFailureHandlingOptions(hpoe);
+                var optiuni = tr.GetFailureHandlingOptions();
+                optiuni.SetFailuresPreprocessor(avertismente);
+                tr.SetFailureHandlingOptions(optiuni);
                 tr.Start();
                 var rampa = StairsRun.CreateSpiralRun(doc, scaraId, c, raza, delaNord, unghi, orar,
                     StairsRunJustification.Center);

@@ -264,7 +264,7 @@ internal static partial class Modificari
     static View CreeazaSablonVedere(Document doc, string nume, ViewType tip)
     {
         View? sablon = null;
-        View? tastera = null;
+        View? vedereTemporara = null;
         // Every view of the type is tried until one accepts CreateViewTemplate. Rejections are
         // swallowed, and the temporary view is used only if none accepts.
         foreach (var v in Vederi(doc).Where(v => v.ViewType == tip).ToList())
@@ -279,14 +279,14 @@ internal static partial class Modificari
                 case ViewType.FloorPlan or ViewType.CeilingPlan or ViewType.EngineeringPlan:
                     // First() throws when the project has no level. PotFaceTemporar checks for a
                     // level before a temporary plan is allowed.
-                    tastera = ViewPlan.Create(doc, fam.Id, new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
+                    vedereTemporara = ViewPlan.Create(doc, fam.Id, new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>()
                                   .OrderBy(l => l.Elevation).First().Id);
                     break;
                 case ViewType.ThreeD:
-                    tastera = View3D.CreateIsometric(doc, fam.Id);
+                    vedereTemporara = View3D.CreateIsometric(doc, fam.Id);
                     break;
                 case ViewType.DraftingView:
-                    tastera = ViewDrafting.Create(doc, fam.Id);
+                    vedereTemporara = ViewDrafting.Create(doc, fam.Id);
                     break;
                 case ViewType.Section:
                     var transf = Transform.Identity;
@@ -296,16 +296,16 @@ internal static partial class Modificari
                     // The box is 20 internal units on each side around the origin. It only has to
                     // yield a section view to make the template from.
                     var cutie = new BoundingBoxXYZ { Transform = transf, Min = new XYZ(-10, -10, -10), Max = new XYZ(10, 10, 10) };
-                    tastera = ViewSection.CreateSection(doc, fam.Id, cutie);
+                    vedereTemporara = ViewSection.CreateSection(doc, fam.Id, cutie);
                     break;
                 default: throw new InvalidOperationException($"proiectul n-are o vedere {tip} din care să fac șablonul");
             }
-            sablon = tastera.CreateViewTemplate();
+            sablon = vedereTemporara.CreateViewTemplate();
         }
         sablon.Name = nume;
         // The temporary view is only a source and is deleted once the template exists. When the
-        // template came from a project view, tastera stays null and that view is kept.
-        if (tastera is not null) doc.Delete(tastera.Id);
+        // template came from a project view, vedereTemporara stays null and that view is kept.
+        if (vedereTemporara is not null) doc.Delete(vedereTemporara.Id);
         return sablon;
     }
 

@@ -107,11 +107,11 @@ internal static partial class Modificari
         {
             throw new ArgumentException("`nume` are caractere care nu merg într-un nume de fișier");
         }
-        string dupa = T(p, "unde") ?? Path.Combine(
+        string dosar = T(p, "unde") ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Brivetro", "Sabloane");
         // ".rte" is appended only when missing, e.g. "Birou" gives "Birou.rte", while "Birou.RTE"
         // is kept.
-        return Path.Combine(dupa, nume.EndsWith(".rte", StringComparison.OrdinalIgnoreCase) ? nume : nume + ".rte");
+        return Path.Combine(dosar, nume.EndsWith(".rte", StringComparison.OrdinalIgnoreCase) ? nume : nume + ".rte");
     }
 
     /// O operație de setare: citește ce câmpuri vin, aplică pe document.
@@ -240,10 +240,10 @@ internal static partial class Modificari
                     ProjectLocation loc = doc.ActiveProjectLocation;
                     ProjectPosition poz = loc.GetProjectPosition(XYZ.Zero);
                     XYZ colt = XYZ.Zero;
-                    double doar = poz.EastWest, nord = poz.NorthSouth;
+                    double est = poz.EastWest, nord = poz.NorthSouth;
                     double altit = D(p, "altitudine_m") is double a ? Ft(a) : poz.Elevation;
                     double unghi = D(p, "nord_grade") is double g ? g * Math.PI / CartusL : poz.Angle;
-                    loc.SetProjectPosition(colt, new ProjectPosition(doar, nord, altit, unghi));
+                    loc.SetProjectPosition(colt, new ProjectPosition(est, nord, altit, unghi));
                 }
                 break;
             case "calcul_zone":
@@ -299,9 +299,9 @@ internal static partial class Modificari
                     doc.Delete(m.Id);
                     return;
                 }
-                if (T(p, "nume_nou") is { } nerboslef)
+                if (T(p, "nume_nou") is { } numeMaterialNou)
                 {
-                    m.Name = nerboslef;
+                    m.Name = numeMaterialNou;
                 }
                 if (T(p, "culoare") is { } culoare)
                 {
@@ -445,15 +445,15 @@ internal static partial class Modificari
                     fp.Target = fel == "model" ? FillPatternTarget.Model : FillPatternTarget.Drafting;
                 }
                 eh.SetFillPattern(fp);
-                if (T(p, "nume_nou") is { } feitaName && eh.Name != feitaName)
+                if (T(p, "nume_nou") is { } numeCerut && eh.Name != numeCerut)
                 {
-                    eh.Name = feitaName;
+                    eh.Name = numeCerut;
                 }
                 break;
             case "straturi":
                 View vs = TintaVizibilitate(doc, doc.ActiveView);
                 bool ascuns = JsonCititor.Bool(p, "ascuns")!.Value;
-                var nepos = new List<string>();
+                var neascunse = new List<string>();
                 foreach (Category c in CategoriiDupa(doc, p))
                 {
                     if (vs.CanCategoryBeHidden(c.Id))
@@ -462,14 +462,14 @@ internal static partial class Modificari
                     }
                     else
                     {
-                        nepos.Add(c.Name);
+                        neascunse.Add(c.Name);
                     }
                 }
                 // Only the first eight category names are listed.
-                if (nepos.Count > 0)
+                if (neascunse.Count > 0)
                 {
                     o.Atentie = Lipeste(o.Atentie,
-                        "Nu se pot ascunde în vederea asta: " + string.Join(", ", nepos.Take(8)) + ".");
+                        "Nu se pot ascunde în vederea asta: " + string.Join(", ", neascunse.Take(8)) + ".");
                 }
                 o.Guid = vs.UniqueId;
                 break;

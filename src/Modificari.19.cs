@@ -48,7 +48,7 @@ static partial class Modificari
         double? c = D(p, "caldura_specifica_J_kgK"); if (c is not null) n.Add("căldura specifică " + c + " J/kgK");
         string? haP = T(p, "hasura"); if (haP is not null) n.Add("hașura de suprafață „" + haP + "”");
         string? haT = T(p, "hasura_taietura"); if (haT is not null) n.Add("hașura de tăietură „" + haT + "”");
-        foreach (string? textRev in new[] { "clasa", "descriere", "producator" }) { string? t = T(p, textRev); if (t is not null) n.Add(textRev + " „" + t + "”"); }
+        foreach (string? cheie in new[] { "clasa", "descriere", "producator" }) { string? t = T(p, cheie); if (t is not null) n.Add(cheie + " „" + t + "”"); }
         // An empty request yields "", otherwise ": a, b", so the caller can append it directly.
         return n.Count == 0 ? "" : ": " + string.Join(", ", n);
     }
