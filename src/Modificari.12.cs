@@ -23,8 +23,7 @@ internal static partial class Modificari
                 var ls = Elemente(doc, p);
                 // Only `multiplica` reads `numar`. Zero or negative counts become 1.
                 int nr = o.Tip is "multiplica" ? Math.Max(1, JsonCititor.Intreg(p, "numar") ?? 1) : 1;
-                object? e = null;
-                o.P.TryGetValue("etaje", out e);
+                o.P.TryGetValue("etaje", out object? e);
                 // JSON numbers arrive as double and other entries are dropped. Indices are
                 // truncated, so 2.9 becomes floor 2.
                 var ets = e is List<object> le ? le.OfType<double>().Select(x => (int)x).ToList() : new List<int>();

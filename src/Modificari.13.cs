@@ -240,7 +240,7 @@ internal static partial class Modificari
             {
                 // "multiplica" makes at least one copy, and "copiaza" exactly one. Copy i is
                 // offset by i × vector, so dx 3 with numar 3 gives 3, 6 and 9 m.
-                int num = o.Tip == "multiplica" ? Math.Max(1, (int?)JsonCititor.Intreg(p, "numar") ?? 1) : 1;
+                int num = o.Tip == "multiplica" ? Math.Max(1, JsonCititor.Intreg(p, "numar") ?? 1) : 1;
                 double vx = D(p, "dx") ?? 0, vy = D(p, "dy") ?? 0;
                 var vector = new XYZ(Ft(vx), Ft(vy), 0);   // m → ft
                 for (int i = 1; i <= num; i++)
