@@ -287,7 +287,7 @@ internal static partial class Modificari
             });
             // Gable points are read in millimetres and converted to internal units. An edge counts
             // as a gable when a point lies within 0.06 m of it.
-            bool esteFronton = frontoane.Any(fa => DistSegment(c0, a, b, Ft((D(Dict(fa), "x") ?? 0) / 1000.0), Ft((D(Dict(fa), "y") ?? 0) / 1000.0)) < Ft(0.06))
+            bool esteFronton = frontoane.Any(fa => DistSegment(c0, a, b, Mm(D(Dict(fa), "x") ?? 0), Mm(D(Dict(fa), "y") ?? 0)) < Ft(0.06))
                 || (set != null && JsonCititor.Bool(set, "fronton") == true);
             // Angle priority: the matching side's own angle, then the global angle, then 30° for a
             // new roof only. On an existing roof with none of these, the edge's slope is left as

@@ -229,12 +229,12 @@ internal static partial class Modificari
     }
 
     /// <summary>
-    /// At most ValabilaMinute names are listed. For example, with a limit of 5 and 8 categories,
-    /// five names are shown followed by "și încă 3".
+    /// At most 10 names are listed. For example, with 13 categories, ten names are shown followed
+    /// by "și încă 3".
     /// </summary>
     static string NumeCategorii(Document doc, ICollection<ElementId> cat) =>
-        (cat.Count == 1 ? "categoria " : "categoriile ") + string.Join(", ", cat.Take(ValabilaMinute).Select(id => Category.GetCategory(doc, id)?.Name ?? "?"))
-        + (cat.Count > ValabilaMinute ? $" și încă {cat.Count - ValabilaMinute}" : "");
+        (cat.Count == 1 ? "categoria " : "categoriile ") + string.Join(", ", cat.Take(10).Select(id => Category.GetCategory(doc, id)?.Name ?? "?"))
+        + (cat.Count > 10 ? $" și încă {cat.Count - 10}" : "");
 
     /// <summary>Construiește ElementFilter dintr-o listă `reguli` {parametru, conditie, valoare, fel}
     /// și `logica` (si/sau): filtre de bază pe un parametru (BuiltInParameter prin `bip` sau nume

@@ -117,7 +117,7 @@ internal static partial class Modificari
             sch.Add(cat.Count > 0 ? $"{cat.Count} categorii ascunse ({string.Join(", ", cat.Take(6))}{(cat.Count > 6 ? "…" : "")}), restul vizibile"
                                   : "toate categoriile vizibile");
             if (lipsa.Count > 0)
-                at.Add($"Categorii pe care proiectul nu le are (le-am sărit): {string.Join(", ", lipsa.Take(ValabilaMinute))}.");
+                at.Add($"Categorii pe care proiectul nu le are (le-am sărit): {string.Join(", ", lipsa.Take(10))}.");
         }
         if (Obiecte(p, "filtre") is { Count: > 0 } filtre)
         {
@@ -148,7 +148,7 @@ internal static partial class Modificari
             // Categories the project lacks are not counted.
             sch.Add($"suprascrieri pe {supr.Count - lipsa.Count} categorii");
             if (lipsa.Count > 0)
-                at.Add($"Suprascrieri pe categorii pe care proiectul nu le are (sărite): {string.Join(", ", lipsa.Take(ValabilaMinute))}.");
+                at.Add($"Suprascrieri pe categorii pe care proiectul nu le are (sărite): {string.Join(", ", lipsa.Take(10))}.");
         }
         if (T(p, "filtru_faza") is { } fa)
         {

@@ -110,7 +110,7 @@ internal static partial class Modificari
             {
                 var ture = new List<string>();
                 if (D(p, "latitudine") is { } la) { if (Math.Abs(la) > 90) throw new ArgumentException("`latitudine` între -90 și 90"); ture.Add($"latitudinea {la:0.#####}°"); }
-                if (D(p, "longitudine") is { } lo) { if (Math.Abs(lo) > CartusL) throw new ArgumentException("`longitudine` între -180 și 180"); ture.Add($"longitudinea {lo:0.#####}°"); }
+                if (D(p, "longitudine") is { } lo) { if (Math.Abs(lo) > 180) throw new ArgumentException("`longitudine` între -180 și 180"); ture.Add($"longitudinea {lo:0.#####}°"); }
                 if (D(p, "altitudine_m") is { } al) ture.Add($"altitudinea {Nr(al)} m");
                 if (D(p, "nord_grade") is { } nord) ture.Add($"nordul real la {nord:0.##}° față de nordul proiectului");
                 // The offset is in minutes, capped at ±14 hours. For example, 330 prints "UTC+5.5"

@@ -216,13 +216,12 @@ internal static partial class Modificari
                 SiteLocation site = doc.SiteLocation;
                 if (D(p, "latitudine") is double la2)
                 {
-                    // Revit keeps latitude and longitude in radians, so the input is scaled by π /
-                    // CartusL.
-                    site.Latitude = la2 * Math.PI / CartusL;
+                    // Revit keeps latitude and longitude in radians, so the input is scaled by π / 180.
+                    site.Latitude = la2 * Math.PI / 180;
                 }
                 if (D(p, "longitudine") is double lo)
                 {
-                    site.Longitude = lo * Math.PI / CartusL;
+                    site.Longitude = lo * Math.PI / 180;
                 }
                 if (D(p, "fus_orar_minute") is double fo2)
                 {
@@ -242,7 +241,7 @@ internal static partial class Modificari
                     XYZ colt = XYZ.Zero;
                     double est = poz.EastWest, nord = poz.NorthSouth;
                     double altit = D(p, "altitudine_m") is double a ? Ft(a) : poz.Elevation;
-                    double unghi = D(p, "nord_grade") is double g ? g * Math.PI / CartusL : poz.Angle;
+                    double unghi = D(p, "nord_grade") is double g ? g * Math.PI / 180 : poz.Angle;
                     loc.SetProjectPosition(colt, new ProjectPosition(est, nord, altit, unghi));
                 }
                 break;

@@ -229,10 +229,10 @@ static partial class Modificari
             double linie = D(s, "linie_mm") ?? 0, pauza = D(s, "pauza_mm") ?? 0;
             if (linie < 0 || pauza <= 0 || linie > 100 || pauza > 100) throw new ArgumentException("fiecare liniuță: `linie_mm` ≥ 0 (0 = punct) și `pauza_mm` > 0, în mm pe hârtie");
             if (linie < 1e-6) seg.Add(new Autodesk.Revit.DB.LinePatternSegment(Autodesk.Revit.DB.LinePatternSegmentType.Dot, 0));
-            else seg.Add(new Autodesk.Revit.DB.LinePatternSegment(Autodesk.Revit.DB.LinePatternSegmentType.Dash, Ft(linie / 1000)));
+            else seg.Add(new Autodesk.Revit.DB.LinePatternSegment(Autodesk.Revit.DB.LinePatternSegmentType.Dash, Mm(linie)));
             // Each entry yields two segments. For example, 6 and 1.5 mm become a 0.006 m dash and
             // a 0.0015 m space before Ft.
-            seg.Add(new Autodesk.Revit.DB.LinePatternSegment(Autodesk.Revit.DB.LinePatternSegmentType.Space, Ft(pauza / 1000)));
+            seg.Add(new Autodesk.Revit.DB.LinePatternSegment(Autodesk.Revit.DB.LinePatternSegmentType.Space, Mm(pauza)));
         }
         // This is reached when no entry was an object.
         if (seg.Count == 0) throw new ArgumentException("`liniute` = [{\"linie_mm\": 6, \"pauza_mm\": 1.5}, ...]");

@@ -134,7 +134,7 @@ internal static partial class Modificari
                 .Where(fis => tipare.Count == 0 || tipare.Any(t => Potriveste(Path.GetFileNameWithoutExtension(fis), t))));
         }
         if (f.Count == 0) throw new ArgumentException("dă `fisier` (calea unui .rfa), `fisiere` sau `folder` (+ `nume` cu * și ?)");
-        if (f.Count > MaxOperatii) throw new ArgumentException("cel mult 200 de familii odată");
+        if (f.Count > 200) throw new ArgumentException("cel mult 200 de familii odată");
         // Explicit paths and folder results are both checked here, after collection.
         foreach (var fis in f)
         {
