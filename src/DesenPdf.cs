@@ -343,7 +343,7 @@ internal static class DesenPdf
         var tipul = TipText(c, mm, JsonCititor.Text(o, "col"));
         // The printed height at drawing scale, in feet. For example, 2.5 mm at 1:100 is 0.25 m ≈
         // 0.82 ft.
-        var jos = Ft(mm / 1000 * c.Scara);
+        var inaltime = Ft(mm / 1000 * c.Scara);
         // This is the text direction (cos, sin) turned 90° to the left, so the shift follows the
         // rotation.
         var dir = new XYZ(-Math.Sin(az), Math.Cos(az), 0);
@@ -353,7 +353,7 @@ internal static class DesenPdf
             Rotation = az,
         };
         // Ridicat cu înălțimea scrisului la scară, perpendicular pe direcția textului.
-        return TextNote.Create(c.Doc, c.Vedere.Id, Punct(p, 0) + dir * jos, s, opt).Id;
+        return TextNote.Create(c.Doc, c.Vedere.Id, Punct(p, 0) + dir * inaltime, s, opt).Id;
     }
 
     private static ElementId TipText(Context c, double mm, string? hex)
@@ -623,10 +623,10 @@ internal static class DesenPdf
     private static int Grosime(double mm)
     {
         if (mm <= 0) return 1;
-        double[] doi = [0.1, 0.18, 0.25, 0.35, 0.5, 0.7, 1, 1.4, 2];
-        for (var i = 0; i < doi.Length; i++)
-            if (mm <= doi[i] * 1.15) return i + 1;
-        return doi.Length + 1;
+        double[] praguri = [0.1, 0.18, 0.25, 0.35, 0.5, 0.7, 1, 1.4, 2];
+        for (var i = 0; i < praguri.Length; i++)
+            if (mm <= praguri[i] * 1.15) return i + 1;
+        return praguri.Length + 1;
     }
 
     // Tiparul întrerupt al proiectului: „Dash"; altfel unul care conține

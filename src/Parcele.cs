@@ -234,7 +234,7 @@ namespace BriveTro.Revit
             // The cache is per line style. Role -1 means building lines, which are skipped. Role 2
             // is UAT, 0 is the zr style and 1 is everything else. Roles 0..2 index Segm, and 0..1
             // index Contururi and Grile.
-            var sarite = new Dictionary<ElementId, (int rol, string stil)>(); // pe stil: rolul (-1 = cladire) si numele
+            var roluri = new Dictionary<ElementId, (int rol, string stil)>(); // pe stil: rolul (-1 = cladire) si numele
             foreach (CurveElement l in new FilteredElementCollector(doc).OfClass(typeof(CurveElement)).Cast<CurveElement>())
             {
                 CurveElementType kind;
@@ -243,11 +243,11 @@ namespace BriveTro.Revit
                 Element stil = l.LineStyle;
                 // Lines with no style share the InvalidElementId key.
                 ElementId sid = stil?.Id ?? ElementId.InvalidElementId;
-                if (!sarite.TryGetValue(sid, out var rs))
+                if (!roluri.TryGetValue(sid, out var rs))
                 {
                     string nume = stil?.Name ?? "";
                     ParceleText.Rol(nume, out bool cl, out bool al, out bool zr);
-                    sarite[sid] = rs = (cl ? -1 : al ? 2 : zr ? 0 : 1, nume);
+                    roluri[sid] = rs = (cl ? -1 : al ? 2 : zr ? 0 : 1, nume);
                 }
                 if (rs.rol < 0) { x.NrCladiri++; continue; }
                 Curve c;
@@ -265,10 +265,10 @@ namespace BriveTro.Revit
                 if (vid == ElementId.InvalidElementId && pts.Any(q => Math.Abs(q.Z - pts[0].Z) > Tol)) continue;
                 int k = x.Curbe.Count;
                 // Stored as interleaved x, y pairs. Z is dropped.
-                var pet = new double[2 * pts.Count];
+                var perechi = new double[2 * pts.Count];
                 for (int i = 0; i < pts.Count; i++)
-                    { pet[2 * i] = pts[i].X; pet[2 * i + 1] = pts[i].Y; }
-                x.Curbe.Add(new Curba { Id = l.Id, Vedere = vid, Stil = rs.stil, Rol = rs.rol, Ordine = l.Id.Value, P = pet });
+                    { perechi[2 * i] = pts[i].X; perechi[2 * i + 1] = pts[i].Y; }
+                x.Curbe.Add(new Curba { Id = l.Id, Vedere = vid, Stil = rs.stil, Rol = rs.rol, Ordine = l.Id.Value, P = perechi });
                 x.Ids.Add(l.Id);
                 // k ties each segment back to its entry in Curbe.
                 var sl = SpatiuDe(vid).Segm[rs.rol];
@@ -305,8 +305,8 @@ namespace BriveTro.Revit
                 for (int r = 0; r < 2; r++) s.Grile[r] = new Grila(s.Segm[r]);
                 // UAT contours from chained lines are preferred. Otherwise faces are built from
                 // the UAT segments, which needs at least 3 of them.
-                if (contururi.TryGetValue(s.Vedere, out List<ParceleGraf.Fata> dw) && dw.Count > 0)
-                    s.Uaturi = dw.Select(f => new UatFata { F = f }).ToList();
+                if (contururi.TryGetValue(s.Vedere, out List<ParceleGraf.Fata> lanturiUat) && lanturiUat.Count > 0)
+                    s.Uaturi = lanturiUat.Select(f => new UatFata { F = f }).ToList();
                 else if (s.Segm[2].Count >= 3)
                     s.Uaturi = ParceleGraf.Fete(s.Segm[2], Tol).Select(f => new UatFata { F = f }).ToList();
             }
@@ -385,14 +385,14 @@ namespace BriveTro.Revit
                     // When the window covers the bounds of every grid, a larger window cannot
                     // bring in more lines. A face is then accepted even if it touches the window
                     // edge, and the loop ends.
-                    bool drum = x0 <= bx0 && y0 <= by0 && x1 >= bx1 && y1 >= by1;
+                    bool acoperaTot = x0 <= bx0 && y0 <= by0 && x1 >= bx1 && y1 >= by1;
                     // A face touching the window edge (within Tol) may be cut short by the window
                     // rather than by real lines, so it is only taken when it lies strictly inside
                     // or the window already covers everything.
-                    if (inauntru != null && (drum || (inauntru.X0 > x0 + Tol && inauntru.Y0 > y0 + Tol
+                    if (inauntru != null && (acoperaTot || (inauntru.X0 > x0 + Tol && inauntru.Y0 > y0 + Tol
                                                    && inauntru.X1 < x1 - Tol && inauntru.Y1 < y1 - Tol)))
                         return inauntru;
-                    if (drum) break;
+                    if (acoperaTot) break;
                 }
             }
             return null;
@@ -585,7 +585,7 @@ namespace BriveTro.Revit
             var gasite = new List<Rezultat>();
             var fara = new List<Rezultat>();
             int tot = 0; bool plin = false;
-            var uatNecunoscutInTot = new SortedSet<string>(StringComparer.Ordinal);
+            var alteUaturi = new SortedSet<string>(StringComparer.Ordinal);
             // uatGasit is null when no UAT was asked for, so the search still runs.
             if (uatGasit != false && idx.Tokeni.TryGetValue(cheie0, out List<int> ids))
             {
@@ -618,7 +618,7 @@ namespace BriveTro.Revit
                     // other UATs.
                     if (uatApl != null && (rz.Uat == null || rz.Uat.Norm != uatApl))
                     {
-                        uatNecunoscutInTot.Add(rz.Uat?.Nume ?? "(in afara UAT-urilor)");
+                        alteUaturi.Add(rz.Uat?.Nume ?? "(in afara UAT-urilor)");
                         continue;
                     }
                     rz.F = Parcela(idx, t.Vedere, t.X, t.Y, atentie);
@@ -631,16 +631,16 @@ namespace BriveTro.Revit
                 }
             }
             bool uatFaraNumarul = false;
-            if (uatApl != null && gasite.Count == 0 && fara.Count == 0 && uatNecunoscutInTot.Count > 0)
-            { atentie.Add("numarul exista in alte UAT-uri: " + string.Join(", ", uatNecunoscutInTot)); uatFaraNumarul = true; }
+            if (uatApl != null && gasite.Count == 0 && fara.Count == 0 && alteUaturi.Count > 0)
+            { atentie.Add("numarul exista in alte UAT-uri: " + string.Join(", ", alteUaturi)); uatFaraNumarul = true; }
             if (plin) atentie.Add("peste " + MaxEtichete + " texte contin acest numar; am cautat doar primele " + MaxEtichete + " (da si `uat`)");
 
             // exacte intii, apoi dupa arie crescatoare; aceeasi parcela gasita de doua ori ramine o data.
             gasite = gasite.OrderBy(r => r.Exacta ? 0 : 1).ThenBy(r => r.F.Arie).ToList();
             // This runs after sorting, so when one parcel is found twice, the exact or smaller
             // match is the one kept.
-            var vazute2 = new HashSet<string>();
-            gasite = gasite.Where(r => vazute2.Add(Cheie(r.F))).ToList();
+            var vazute = new HashSet<string>();
+            gasite = gasite.Where(r => vazute.Add(Cheie(r.F))).ToList();
             // The count is taken after duplicates are removed.
             bool trunca = gasite.Count > max;
             if (trunca) { atentie.Add("am intors primele " + max + " din " + gasite.Count + " parcele"); gasite = gasite.Take(max).ToList(); }
@@ -648,7 +648,7 @@ namespace BriveTro.Revit
             if (fara.Count > max) fara = fara.Take(max).ToList();
             long pCautare = swc.ElapsedMilliseconds;
 
-            string eticheta = null;
+            string motiv = null;
             if (idx.Importuri.Count > 0)
                 atentie.Add("proiectul are " + idx.Importuri.Count + " import(uri) CAD neexplodate (" + string.Join(", ", idx.Importuri.Select(i => i.Nume).Distinct().Take(10)) + "); textele lor NU se pot citi in Revit, deci parcelele din ele nu se gasesc");
             // No readable label at all while CAD imports exist points to text held inside the
@@ -658,21 +658,21 @@ namespace BriveTro.Revit
             bool evidentiat = false; string evid = null;
             // Highlighting runs only for a single parcel, or for several once a UAT was given, and
             // never for more than 20.
-            if (!arata) eticheta = "arata:false";
-            else if (uatGasit == false) eticheta = "UAT-ul cerut nu exista in desen";
+            if (!arata) motiv = "arata:false";
+            else if (uatGasit == false) motiv = "UAT-ul cerut nu exista in desen";
             else if (gasite.Count == 0)
-                eticheta = doarAltele ? "textele DWG-ului nu se pot citi in Revit cit timp DWG-ul e legat (link) sau importat neexplodat. Importa-l si explodeaza-l (selecteaza importul > Explode > Full Explode; Revit nu exploda peste 10.000 de elemente: sterge intii straturile de prisos cu Delete Layers, ex. cladirile, sau importa doar zona) ori cauta parcela in AutoCAD / Archicad"
+                motiv = doarAltele ? "textele DWG-ului nu se pot citi in Revit cit timp DWG-ul e legat (link) sau importat neexplodat. Importa-l si explodeaza-l (selecteaza importul > Explode > Full Explode; Revit nu exploda peste 10.000 de elemente: sterge intii straturile de prisos cu Delete Layers, ex. cladirile, sau importa doar zona) ori cauta parcela in AutoCAD / Archicad"
                          : fara.Count > 0 ? "numarul e in desen, dar nu e in niciun contur inchis de parcela"
                          : uatFaraNumarul ? "numarul nu exista in UAT-ul cerut (vezi `atentie`)"
                          : "nicio parcela cu acest numar" + (uatApl != null ? " in UAT-ul cerut" : "");
             else if (gasite.Count > 1 && uatApl == null)
-                eticheta = gasite.Select(r => r.Uat?.Norm).Distinct().Count() > 1 ? "mai multe parcele cu acest numar in UAT-uri diferite; spune UAT-ul"
+                motiv = gasite.Select(r => r.Uat?.Norm).Distinct().Count() > 1 ? "mai multe parcele cu acest numar in UAT-uri diferite; spune UAT-ul"
                          : "mai multe parcele cu acest numar in acelasi UAT; spune UAT-ul ca sa le evidentiez pe toate";
             else
             {
                 evid = Evidentiaza(uidoc, idx, gasite.Take(20).ToList(), culoare, atentie);
                 evidentiat = evid != null;
-                if (!evidentiat) eticheta = "parcela gasita, dar evidentierea n-a mers";
+                if (!evidentiat) motiv = "parcela gasita, dar evidentierea n-a mers";
             }
 
             ProjectLocation loc = Locatie(doc);
@@ -735,7 +735,7 @@ namespace BriveTro.Revit
             }
             w.Bool("evidentiat", evidentiat);
             if (evidentiat) w.Text("evidentiere", evid);
-            if (!evidentiat && eticheta != null) w.Text("motiv", eticheta);
+            if (!evidentiat && motiv != null) w.Text("motiv", motiv);
             if (idx.Importuri.Count > 0)
             {
                 w.Cheie("importuri_cad").Lista();

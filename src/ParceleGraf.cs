@@ -103,29 +103,29 @@ internal static class ParceleGraf
         }
 
         // 1b. Segmentele tăiate devin lanțuri de sub-segmente; capetele apropiate sub tol se lipesc într-un singur nod.
-        var noduri = new List<double>(); var nodY = new List<double>();     // x,y al fiecărui nod
+        var nodX = new List<double>(); var nodY = new List<double>();       // x,y al fiecărui nod
         var lipite = new Dictionary<long, List<int>>();                     // chei de nivel grilă -> indici nod
         // Snaps a point to an existing node within tol on both axes (a box test, not a circle), or
         // else creates a node. Buckets are tol wide, so the 3 x 3 neighbourhood holds every
         // candidate. The first match wins, so the result depends on insertion order, and points
         // chained at tol spacing are not merged transitively.
-        int AtNodX(double x, double y)
+        int AtNod(double x, double y)
         {
             long cx = (long)Math.Floor(x / tol), cy = (long)Math.Floor(y / tol);
             for (long dx = -1; dx <= 1; dx++)
                 for (long dy = -1; dy <= 1; dy++)
                     if (lipite.TryGetValue(Cheie(cx + dx, cy + dy), out var lista))
                         foreach (int k in lista)
-                            if (Math.Abs(noduri[k] - x) <= tol && Math.Abs(nodY[k] - y) <= tol) return k;
-            noduri.Add(x); nodY.Add(y);
+                            if (Math.Abs(nodX[k] - x) <= tol && Math.Abs(nodY[k] - y) <= tol) return k;
+            nodX.Add(x); nodY.Add(y);
             long cheie = Cheie(cx, cy);
             if (!lipite.TryGetValue(cheie, out var l)) lipite[cheie] = l = new List<int>();
-            l.Add(noduri.Count - 1);
-            return noduri.Count - 1;
+            l.Add(nodX.Count - 1);
+            return nodX.Count - 1;
         }
         var mA = new List<int>(); var mB = new List<int>();                  // capetele fiecărei muchii unice
         var surse = new List<List<int>>();                                   // id-uri asociate fiecărei muchii
-        var lup = new Dictionary<long, int>();
+        var indiceMuchie = new Dictionary<long, int>();
         var t = new List<double>();
         for (int i = 0; i < n; i++)
         {
@@ -134,40 +134,40 @@ internal static class ParceleGraf
             // sub-segments, and duplicate cuts become zero-length pieces.
             t.Clear(); t.Add(0); if (taieturi[i] != null) t.AddRange(taieturi[i]); t.Add(1);
             t.Sort();
-            int prev = AtNodX(s.X0, s.Y0);
+            int prev = AtNod(s.X0, s.Y0);
             for (int q = 1; q < t.Count; q++)
             {
                 // The last vertex uses the exact endpoint instead of interpolating at t = 1, so
                 // rounding cannot move it off its shared node.
-                int curr = q == t.Count - 1 ? AtNodX(s.X1, s.Y1) : AtNodX(s.X0 + (s.X1 - s.X0) * t[q], s.Y0 + (s.Y1 - s.Y0) * t[q]);
+                int curr = q == t.Count - 1 ? AtNod(s.X1, s.Y1) : AtNod(s.X0 + (s.X1 - s.X0) * t[q], s.Y0 + (s.Y1 - s.Y0) * t[q]);
                 // Sub-segments shorter than tol collapse onto one node and are dropped.
                 if (curr == prev) continue;
                 // The key is independent of direction, so overlapping or repeated segments become
                 // a single edge that collects all their sources.
                 long cheie = ((long)Math.Min(prev, curr) << 32) | (uint)Math.Max(prev, curr);
-                if (!lup.TryGetValue(cheie, out int ma)) { ma = mA.Count; lup[cheie] = ma; mA.Add(prev); mB.Add(curr); surse.Add(new List<int>(1) { s.Sursa }); }
+                if (!indiceMuchie.TryGetValue(cheie, out int ma)) { ma = mA.Count; indiceMuchie[cheie] = ma; mA.Add(prev); mB.Add(curr); surse.Add(new List<int>(1) { s.Sursa }); }
                 else if (!surse[ma].Contains(s.Sursa)) surse[ma].Add(s.Sursa);
                 prev = curr;
             }
         }
 
         // 2. Semimuchiile sortate unghiular în jurul fiecărui nod; fețele se urmăresc din semimuchie în semimuchie.
-        int nn = noduri.Count, em = mA.Count;
-        var areIn = new List<int>[nn];
-        // Edge i gives half-edge 2i (mA to mB) and 2i+1 (mB to mA), so he ^ 1 is the twin. areIn
+        int nn = nodX.Count, em = mA.Count;
+        var iesiri = new List<int>[nn];
+        // Edge i gives half-edge 2i (mA to mB) and 2i+1 (mB to mA), so he ^ 1 is the twin. iesiri
         // lists the outgoing half-edges of each node.
-        for (int i = 0; i < em; i++) { (areIn[mA[i]] ??= new List<int>(3)).Add(2 * i); (areIn[mB[i]] ??= new List<int>(3)).Add(2 * i + 1); }
+        for (int i = 0; i < em; i++) { (iesiri[mA[i]] ??= new List<int>(3)).Add(2 * i); (iesiri[mB[i]] ??= new List<int>(3)).Add(2 * i + 1); }
         var pozPereche = new int[2 * em];
         for (int i = 0; i < nn; i++)
         {
-            var l = areIn[i]; if (l == null) continue;
+            var l = iesiri[i]; if (l == null) continue;
             // Ascending Atan2 orders the outgoing half-edges counterclockwise, starting from -pi.
             l.Sort((p, q) => EAngular(p).CompareTo(EAngular(q)));
             for (int k = 0; k < l.Count; k++) pozPereche[l[k]] = k;
         }
         int EInce(int he) => (he & 1) != 0 ? mB[he >> 1] : mA[he >> 1];
         int EFin(int he) => (he & 1) != 0 ? mA[he >> 1] : mB[he >> 1];
-        double EAngular(int he) => Math.Atan2(nodY[EFin(he)] - nodY[EInce(he)], noduri[EFin(he)] - noduri[EInce(he)]);
+        double EAngular(int he) => Math.Atan2(nodY[EFin(he)] - nodY[EInce(he)], nodX[EFin(he)] - nodX[EInce(he)]);
 
         var vizitat = new bool[2 * em];
         var lant = new List<int>();
@@ -183,7 +183,7 @@ internal static class ParceleGraf
                 vizitat[he] = true;
                 lant.Add(EInce(he));
                 foreach (int s in surse[he >> 1]) surseFata.Add(s);
-                var l = areIn[EFin(he)];
+                var l = iesiri[EFin(he)];
                 // The next half-edge is the one just clockwise of the twin around the end node.
                 // This keeps the face on the left, so bounded faces come out counterclockwise with
                 // positive area and the outer face comes out negative. At a dangling end the walk
@@ -196,7 +196,7 @@ internal static class ParceleGraf
             if (he != start || lant.Count < 3) continue;
 
             var v = new double[2 * lant.Count];
-            for (int k = 0; k < lant.Count; k++) { v[2 * k] = noduri[lant[k]]; v[2 * k + 1] = nodY[lant[k]]; }
+            for (int k = 0; k < lant.Count; k++) { v[2 * k] = nodX[lant[k]]; v[2 * k + 1] = nodY[lant[k]]; }
             // Shoelace sum, equal to twice the signed area.
             double aria = 0; for (int k = 0, l = lant.Count - 1; k < lant.Count; l = k++) aria += (v[2 * l] * v[2 * k + 1] - v[2 * k] * v[2 * l + 1]);
             // Negative or near-zero area means the outer face or a sliver.
