@@ -368,10 +368,9 @@ internal static class DesenPdf
         var tipul = toate.FirstOrDefault(x => x.Name == nume);
         if (tipul == null)
         {
-            var baza = (c.Doc.GetElement(c.Doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)) as TextNoteType
+            tipul = (TextNoteType)(c.Doc.GetElement(c.Doc.GetDefaultElementTypeId(ElementTypeGroup.TextNoteType)) as TextNoteType
                 ?? toate.FirstOrDefault()
                 ?? throw new InvalidOperationException("proiectul n-are niciun tip de text")).Duplicate(nume);
-            tipul = (TextNoteType)baza;
             // TEXT_SIZE is in feet, so 2.5 mm is 2.5 / 304.8 ≈ 0.0082 ft.
             tipul.get_Parameter(BuiltInParameter.TEXT_SIZE)?.Set(mm / 304.8);
             tipul.get_Parameter(BuiltInParameter.TEXT_BACKGROUND)?.Set(1);

@@ -201,8 +201,7 @@ internal static class ParceleGraf
             double aria = 0; for (int k = 0, l = lant.Count - 1; k < lant.Count; l = k++) aria += (v[2 * l] * v[2 * k + 1] - v[2 * k] * v[2 * l + 1]);
             // Negative or near-zero area means the outer face or a sliver.
             if (aria / 2 <= tol * tol) continue;              // fața exterioară sau degenerată
-            var fata = DinVarfuri(v, surseFata.ToArray(), tol);
-            rez.Add(fata);
+            rez.Add(DinVarfuri(v, surseFata.ToArray(), tol));
         }
         return rez;
     }
@@ -246,7 +245,7 @@ internal static class ParceleGraf
             }
             if (inchis && v.Count >= 6)
             {
-                var fata = DinVarfuri(v.ToArray(), System.Linq.Enumerable.Distinct(surse).ToArray(), tol);
+                var fata = DinVarfuri(v.ToArray(), surse.Distinct().ToArray(), tol);
                 // This replaces the corner count from DinVarfuri with the raw number of stored
                 // vertices.
                 fata.Varfuri = v.Count / 2;

@@ -559,7 +559,7 @@ internal static class Setari
     }
 
     /// <summary>Categoriile de model și de adnotare.</summary>
-    internal static System.Collections.Generic.IEnumerable<Category> CategoriiVG(Document doc) =>
+    internal static IEnumerable<Category> CategoriiVG(Document doc) =>
         doc.Settings.Categories.Cast<Category>()
             .Where(c => c.CategoryType == CategoryType.Model || c.CategoryType == CategoryType.Annotation);
 
@@ -587,10 +587,10 @@ internal static class Setari
         w.GataLista();
 
         w.Cheie("filtre").Lista();
-        System.Collections.Generic.IList<ElementId> ord;
+        IList<ElementId> ord;
         // If the view cannot list its filters, an empty list is used. The order follows the view's
         // filter order.
-        try { ord = v.GetOrderedFilters(); } catch { ord = new System.Collections.Generic.List<ElementId>(); }
+        try { ord = v.GetOrderedFilters(); } catch { ord = new List<ElementId>(); }
         foreach (var fid in ord)
         {
             // Ids that are not parameter filters are skipped.
@@ -820,13 +820,13 @@ internal static class Setari
             if (filtru.Inverted) simplu = false;
             else if (filtru is ElementParameterFilter epf) reguli.AddRange(epf.GetRules().Select(r => (r, false)));
             else if (filtru is LogicalAndFilter laf)
-                foreach (var inner in ((ElementLogicalFilter)laf).GetFilters())
+                foreach (var inner in laf.GetFilters())
                     if (inner is ElementParameterFilter ip && !ip.Inverted) reguli.AddRange(ip.GetRules().Select(r => (r, false)));
                     else simplu = false;
             else if (filtru is LogicalOrFilter lof)
             {
                 logica = "sau";
-                foreach (var inner in ((ElementLogicalFilter)lof).GetFilters())
+                foreach (var inner in lof.GetFilters())
                     if (inner is ElementParameterFilter ip && !ip.Inverted && ip.GetRules().Count == 1)
                         reguli.Add((ip.GetRules()[0], false));
                     else simplu = false;
