@@ -389,7 +389,7 @@ internal static class DesenPdf
     {
         var cod = JsonCititor.Text(p, "cod").Trim();
         // The code must be 1 to 20 characters long.
-        if (cod.Length == 0 || cod.Length > MaxErori)
+        if (cod.Length == 0 || cod.Length > 20)
             throw new ArgumentException("`pregateste` fara `cod` (R-...)");
         var titlu = JsonCititor.Text(p, "titlu").Trim();
         if (titlu.Length == 0) titlu = "planșa PDF";
@@ -657,7 +657,7 @@ internal static class DesenPdf
     private static string Sterge(UIDocument uidoc, string cod)
     {
         var doc = uidoc.Document;
-        if (cod.Length > MaxErori) throw new ArgumentException("`sterge` = codul refacerii (R-...)");
+        if (cod.Length > 20) throw new ArgumentException("`sterge` = codul refacerii (R-...)");
         Rulare? r;
         lock (_rulari) _rulari.TryGetValue(cod, out r);
         var inceput = Prefix + cod + " - ";
