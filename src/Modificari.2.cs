@@ -178,12 +178,12 @@ static partial class Modificari
             var etaj = Etaj(doc, etaje, p);
             // Read before PunctCamera runs, so the text reflects whether the request itself gave
             // `punct`.
-            var totalDoar = p.ContainsKey("punct");
+            var punctDat = p.ContainsKey("punct");
             PunctCamera(p);
             op.Descriere = $"Cameră nouă „{T(p, "nume") ?? "Cameră"}”"
                + (T(p, "numar") is string n ? $" ({n})" : "")
                + $", nivelul „{etaj.Name}"
-               + (totalDoar ? "”, în punctul dat" : "”, în mijlocul conturului dat")
+               + (punctDat ? "”, în punctul dat" : "”, în mijlocul conturului dat")
                + " (Revit o delimitează de pereții existenți)";
             break;
          }
@@ -352,12 +352,12 @@ static partial class Modificari
          case "acoperis":
          {
             var etaj = Etaj(doc, etaje, p);
-            var inalt = Puncte(p, 0).Count;
+            var nrPuncte = Puncte(p, 0).Count;
             var panta = D(p, "panta_grade") ?? 30;
             // Defaults to 30°. Both ends of the range are accepted.
             if (panta is < 0 or > 75)
                throw new ArgumentException("`panta_grade` între 0 și 75");
-            op.Descriere = $"Acoperiș nou pe un contur de {inalt} puncte, nivelul „{etaj.Name}”, panta {Nr(panta)}° pe latura dintre primele două colțuri (streașina)";
+            op.Descriere = $"Acoperiș nou pe un contur de {nrPuncte} puncte, nivelul „{etaj.Name}”, panta {Nr(panta)}° pe latura dintre primele două colțuri (streașina)";
             break;
          }
 
@@ -478,9 +478,9 @@ static partial class Modificari
             var etaj = Etaj(doc, etaje, p);
             // The level directly above is required. The height in the text is its elevation minus
             // this level's elevation.
-            var sub = NivelulDeSus(etaje, etaj)
+            var sus = NivelulDeSus(etaje, etaj)
                ?? throw new ArgumentException($"nivelul „{etaj.Name}” n-are niciun nivel deasupra: scara n-are unde urca");
-            op.Descriere = $"Scară dreaptă nouă de la ({Nr(x1)}; {Nr(y1)}) la ({Nr(x2)}; {Nr(y2)}), de pe „{etaj.Name}” pe „{sub.Nume}” ({Nr(sub.Cota - Comenzi.M(etaj.Elevation))} m)"
+            op.Descriere = $"Scară dreaptă nouă de la ({Nr(x1)}; {Nr(y1)}) la ({Nr(x2)}; {Nr(y2)}), de pe „{etaj.Name}” pe „{sus.Nume}” ({Nr(sus.Cota - Comenzi.M(etaj.Elevation))} m)"
                + (D(p, "latime") is double l ? $", lățimea rampei {Nr(l)} m" : "") + "; treptele le calculează Revit din tipul scării";
             break;
          }

@@ -370,7 +370,7 @@ internal static partial class Modificari
                 double sag = D(p, "sageata") is { } ss ? Ft(ss) : Ft(Cere(p, "latime") / 4);
                 var sv = a - perp * (laj / 2);
                 var ss2 = a + perp * (laj / 2);
-                var muh = a + XYZ.BasisZ * sag;
+                var varf = a + XYZ.BasisZ * sag;
                 var vp = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                     .FirstOrDefault(v => v.GenLevel != null && v.GenLevel.Id == niv.Id)
                     ?? throw new InvalidOperationException($"nivelul „{niv.Name}” n-are niciun plan (trebuie pentru planul de lucru al bolții)");
@@ -381,15 +381,15 @@ internal static partial class Modificari
                 // in the same second.
                 pw.Name = "Brivetro boltă " + DateTime.Now.ToString("HHmmss") + " " + pw.Id.Value;
                 var arc = new CurveArray();
-                arc.Append(Arc.Create(sv, ss2, muh));
+                arc.Append(Arc.Create(sv, ss2, varf));
                 var tr = TipAcoperis(doc);
                 double prof = a.DistanceTo(b);
                 // The depth is the axis length. The sign makes the extrusion run from a toward b
                 // whichever way the plane's normal faces.
                 int directie = pw.Normal.DotProduct(axa) >= 0 ? 1 : -1;
                 // Bolta e un acoperiș extrudat pe arc.
-                var buta = doc.Create.NewExtrusionRoof(arc, pw, niv, tr, 0, directie * prof);
-                o.Guid = buta.UniqueId;
+                var bolta = doc.Create.NewExtrusionRoof(arc, pw, niv, tr, 0, directie * prof);
+                o.Guid = bolta.UniqueId;
                 o.Atentie = $"Bolta e un acoperiș extrudat pe arc (tipul „{tr.Name}”); planul de lucru „{pw.Name}” rămâne în model, lângă ea.";
                 break;
             }
@@ -434,9 +434,9 @@ internal static partial class Modificari
                 var cat = o.Tip == "usa" ? BuiltInCategory.OST_Doors : BuiltInCategory.OST_Windows;
                 string? scadere = null;
                 FamilySymbol sb;
-                if (T(p, "obiect") is { } ul)
+                if (T(p, "obiect") is { } obiect)
                 {
-                    sb = Biblioteca.Gaseste(doc, ul);
+                    sb = Biblioteca.Gaseste(doc, obiect);
                 }
                 else
                 {
@@ -446,8 +446,8 @@ internal static partial class Modificari
                 if (!sb.IsActive) sb.Activate();
                 var nivP = doc.GetElement(perete.LevelId) as Level;
                 var f = doc.Create.NewFamilyInstance(poz, sb, perete, nivP, StructuralType.NonStructural);
-                if (D(p, "parapet") is { } hap)
-                    f.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM)?.Set(Ft(hap));
+                if (D(p, "parapet") is { } parapet)
+                    f.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM)?.Set(Ft(parapet));
                 o.Guid = f.UniqueId;
                 o.Atentie = scadere;
                 break;

@@ -163,10 +163,10 @@ namespace BriveTro.Revit
         // Cuvintele care cer scoaterea șablonului de vedere.
         private static bool FaraSablon(string n)
         {
-            string[] gheme = { "fara", "fără", "niciunul", "none", "<none>", "fara sablon", "fără șablon" };
+            string[] cuvinte = { "fara", "fără", "niciunul", "none", "<none>", "fara sablon", "fără șablon" };
             // The input is trimmed and lowercased, then compared whole. Both the accented and
             // unaccented spellings are listed, and null counts as empty.
-            return gheme.Contains((n ?? "").Trim().ToLowerInvariant());
+            return cuvinte.Contains((n ?? "").Trim().ToLowerInvariant());
         }
 
         private static View SablonDupaNume(Document doc, View v, string nume)
@@ -213,11 +213,11 @@ namespace BriveTro.Revit
                     double d;
                     if (v is double dv) d = dv;
                     else throw new ArgumentException($"parametrul „{prm.Definition.Name}” cere un numar");
-                    var unt = prm.Definition.GetDataType();
+                    var tipValoare = prm.Definition.GetDataType();
                     // Length values go through Ft and areas are converted from square metres.
                     // Other numeric kinds are written unchanged.
-                    if (unt == SpecTypeId.Length) d = Ft(d);
-                    else if (unt == SpecTypeId.Area) d = UnitUtils.ConvertToInternalUnits(d, UnitTypeId.SquareMeters);
+                    if (tipValoare == SpecTypeId.Length) d = Ft(d);
+                    else if (tipValoare == SpecTypeId.Area) d = UnitUtils.ConvertToInternalUnits(d, UnitTypeId.SquareMeters);
                     prm.Set(d);
                     break;
                 default:

@@ -159,7 +159,7 @@ namespace BriveTro.Revit
                 {
                     var plan = PlanPentru(doc, etaje, p);
                     var punctele = Contur(p);              // dreptunghi sau contur → colțurile
-                    var gol = doc.GetDefaultElementTypeId(ElementTypeGroup.FilledRegionType);
+                    var tipImplicit = doc.GetDefaultElementTypeId(ElementTypeGroup.FilledRegionType);
                     ElementId tip;
                     if (T(p, "hasura") is string h)
                     {
@@ -169,7 +169,7 @@ namespace BriveTro.Revit
                             + "” cu hașura „" + h + "”");
                         tip = regiune.Id;
                     }
-                    else tip = gol;
+                    else tip = tipImplicit;
                     var contur = new CurveLoop();
                     for (int i = 0; i < punctele.Count; i++)
                         contur.Append(Line.CreateBound(punctele[i], punctele[(i + 1) % punctele.Count]));

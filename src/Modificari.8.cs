@@ -67,32 +67,32 @@ internal static partial class Modificari
             var exterior = latura == "sud" ? -XYZ.BasisY : latura == "nord" ? XYZ.BasisY : latura == "vest" ? -XYZ.BasisX : XYZ.BasisX;
             var margine = latura == "sud" ? ym : latura == "nord" ? yM : latura == "vest" ? xm : xM;
             // linia lanțului k: la `dist` în afara fațadei, apoi câte un `pas` mai departe
-            XYZ CalclinaDecalat(int k) => (orizontal ? new XYZ(0, margine, 0) : new XYZ(margine, 0, 0)) + exterior * (dist + k * pas);
+            XYZ LiniaLantului(int k) => (orizontal ? new XYZ(0, margine, 0) : new XYZ(margine, 0, 0)) + exterior * (dist + k * pas);
             var fete = drepte.Where(d => Math.Abs(Math.Abs(d.lin.Direction.DotProduct(dir)) - 1) < 1e-3).ToList()
                 .Where(d => Math.Abs((orizontal ? d.lin.Origin.Y : d.lin.Origin.X) - margine) < d.w.Width / 2 + 0.01).ToList();
-            var ref_x = Rarite(FetePerpe(drepte.Select(d => d.w), dir));
-            if (ref_x.Count < 2) { atentie.Add("latura " + latura + ": prea puține fețe de cotat"); continue; }
+            var referinte = Rarite(FetePerpe(drepte.Select(d => d.w), dir));
+            if (referinte.Count < 2) { atentie.Add("latura " + latura + ": prea puține fețe de cotat"); continue; }
             // i advances only after a chain is placed, so the next chain reuses the index of a
             // skipped or failed one.
             int i = 0;
             // Chains go in this fixed order whatever order the caller lists them in, so openings
             // always get the lowest index.
-            foreach (var nivel in new[] { "goluri", "pereti", "gabarit" })
+            foreach (var lant in new[] { "goluri", "pereti", "gabarit" })
             {
-                if (!lanturi.Contains(nivel)) continue;
+                if (!lanturi.Contains(lant)) continue;
                 var refs = new ReferenceArray();
-                if (nivel == "gabarit")
+                if (lant == "gabarit")
                 {
-                    refs.Append(ref_x.First().Item1);
-                    refs.Append(ref_x.Last().Item1);
+                    refs.Append(referinte.First().Item1);
+                    refs.Append(referinte.Last().Item1);
                 }
-                else if (nivel == "pereti")
+                else if (lant == "pereti")
                 {
-                    foreach (var (r, _) in ref_x) refs.Append(r);
+                    foreach (var (r, _) in referinte) refs.Append(r);
                 }
                 else
                 {
-                    refs.Append(ref_x.First().Item1);
+                    refs.Append(referinte.First().Item1);
                     var intr = fete.SelectMany(d => d.w.FindInserts(true, false, false, false)).Select(id => doc.GetElement(id)).OfType<FamilyInstance>()
                         .OrderBy(fi => ((LocationPoint)fi.Location).Point.DotProduct(dir));
                     foreach (var fi in intr)
@@ -103,13 +103,13 @@ internal static partial class Modificari
                         // inner references stay in pairs.
                         if (re != null && rs != null) { refs.Append(re); refs.Append(rs); }
                     }
-                    refs.Append(ref_x.Last().Item1);
+                    refs.Append(referinte.Last().Item1);
                     // With no opening pairs the chain would be just the two ends, the same as the
                     // overall chain, so it is skipped.
                     if (refs.Size <= 2) continue;
                 }
-                try { PuneLant(refs, CalclinaDecalat(i), dir, Ft(3)); i++; }
-                catch (Exception e) { atentie.Add("latura " + latura + ", lanțul " + nivel + ": " + e.Message); }
+                try { PuneLant(refs, LiniaLantului(i), dir, Ft(3)); i++; }
+                catch (Exception e) { atentie.Add("latura " + latura + ", lanțul " + lant + ": " + e.Message); }
             }
         }
         var camere = new FilteredElementCollector(doc)
@@ -164,20 +164,20 @@ internal static partial class Modificari
             foreach (var dir in new[] { XYZ.BasisX, XYZ.BasisY })
             {
                 var peste = dir.X > 0.5 ? XYZ.BasisY : XYZ.BasisX;
-                double culoar(BoundingBoxXYZ b) => b.Min.DotProduct(peste);
-                double intra(BoundingBoxXYZ b) => b.Max.DotProduct(peste);
-                var tair = new bool[cutii.Count];
+                double jos(BoundingBoxXYZ b) => b.Min.DotProduct(peste);
+                double sus(BoundingBoxXYZ b) => b.Max.DotProduct(peste);
+                var marcate = new bool[cutii.Count];
                 // Rooms are walked by their lower edge across the chain, so the nearest unmarked
                 // room sets the next chain line.
-                foreach (int idx in Enumerable.Range(0, cutii.Count).OrderBy(k => culoar(cutii[k])))
+                foreach (int idx in Enumerable.Range(0, cutii.Count).OrderBy(k => jos(cutii[k])))
                 {
-                    if (tair[idx]) continue;
+                    if (marcate[idx]) continue;
                     // The line v sits a third of the room's depth in from its lower edge, capped
                     // at Ft(0.9). Every room that v crosses is marked, so one chain serves them
                     // all and is not repeated for each room.
-                    double v = culoar(cutii[idx]) + Math.Min(Ft(0.9), (intra(cutii[idx]) - culoar(cutii[idx])) / 3);
+                    double v = jos(cutii[idx]) + Math.Min(Ft(0.9), (sus(cutii[idx]) - jos(cutii[idx])) / 3);
                     for (int j = 0; j < cutii.Count; j++)
-                        if (culoar(cutii[j]) < v && v < intra(cutii[j])) tair[j] = true;
+                        if (jos(cutii[j]) < v && v < sus(cutii[j])) marcate[j] = true;
                     var fete = Rarite(FetePerpe(drepte.Where(d => Math.Abs(d.lin.Direction.DotProduct(dir)) < 1e-3)
                         .Where(d =>
                         {
