@@ -27,13 +27,13 @@ internal static partial class Modificari
                 {
                     var c = new XYZ(Ft(D(p, "centru_x") ?? 0), Ft(D(p, "centru_y") ?? 0), 0);
                     ElementTransformUtils.RotateElement(doc, el.Id,
-                        Line.CreateBound(c, c + XYZ.BasisZ), rot * Math.PI / CartusL);
+                        Line.CreateBound(c, c + XYZ.BasisZ), rot * Math.PI / 180);
                 }
                 break;
             }
             case "etaj": // rename / reelevate
             {
-                var niv = (Level)doc.GetElement(etaje[(int)JsonCititor.Intreg(p, "index")!.Value].Id);
+                var niv = (Level)doc.GetElement(etaje[JsonCititor.Intreg(p, "index")!.Value].Id);
                 var nume = T(p, "nume");
                 if (nume != null) niv.Name = nume;
                 if (D(p, "inaltime") is { } c)
@@ -42,7 +42,7 @@ internal static partial class Modificari
                     // elevation. Going from 3 to 3.5 moves every level above this one (1e-6
                     // tolerance) by Ft(3.5) - Ft(3). ToList fixes the set before any
                     // elevation changes.
-                    var delta = Ft(c) - Ft(etaje[(int)JsonCititor.Intreg(p, "index")!.Value].Inaltime!.Value);
+                    var delta = Ft(c) - Ft(etaje[JsonCititor.Intreg(p, "index")!.Value].Inaltime!.Value);
                     // Nivelurile de deasupra lui urcă.
                     foreach (var x in new FilteredElementCollector(doc).OfClass(typeof(Level))
                                  .Cast<Level>().Where(x => x.Elevation > niv.Elevation + 1e-6).ToList())
@@ -94,7 +94,7 @@ internal static partial class Modificari
                 }
                 if (D(p, "rotire_grade") is { } gr && gr != 0)
                     ElementTransformUtils.RotateElement(doc, fi.Id,
-                        Line.CreateBound(pct, pct + XYZ.BasisZ), gr * Math.PI / CartusL);
+                        Line.CreateBound(pct, pct + XYZ.BasisZ), gr * Math.PI / 180);
                 var ancora = (T(p, "ancora") ?? "").ToLowerInvariant();
                 if (ancora is "centru" or "spate")
                 {
@@ -327,11 +327,10 @@ internal static partial class Modificari
                 var cont = new CurveArray();
                 for (int i = 0; i < pp.Count; i++) cont.Append(Line.CreateBound(pp[i], pp[(i + 1) % pp.Count]));
                 var tr = TipAcoperis(doc);
-                var ref0 = new ModelCurveArray();
-                var rf = doc.Create.NewFootPrintRoof(cont, niv, tr, out ref0);
+                var rf = doc.Create.NewFootPrintRoof(cont, niv, tr, out _);
                 if (rf == null) throw new InvalidOperationException("Revit n-a putut face acoperișul pe conturul dat (conturul trebuie să fie închis și să nu se intersecteze)");
                 double pantaGrade = D(p, "panta_grade") ?? 30;
-                double pantaRad = pantaGrade * Math.PI / CartusL;
+                double pantaRad = pantaGrade * Math.PI / 180;
                 // Regenerate before reading the profiles, so the roof's sketch curves are the ones
                 // the slope flags are set on.
                 doc.Regenerate();

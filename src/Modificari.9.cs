@@ -235,7 +235,7 @@ internal static partial class Modificari
 		// `pozitie: [[x, y]]` — în mm, de la colțul din stânga-jos al planșei
 		if (p.TryGetValue("pozitie", out var po) && po is List<object> ps && ps.Count > 0
 			&& ps[0] is List<object> pv && pv.Count >= 2 && pv[0] is double x && pv[1] is double y)
-			return new XYZ(f.Min.U + Ft(x / 1000), f.Min.V + Ft(y / 1000), 0);
+			return new XYZ(f.Min.U + Mm(x), f.Min.V + Mm(y), 0);
 
 		// cu un cartuș DALTELOR pe planșă, centrul urcă cu jumătate din banda lui de 87 mm
 		var jos = new FilteredElementCollector(doc, s.Id).OfCategory(BuiltInCategory.OST_TitleBlocks)
