@@ -14,7 +14,7 @@ namespace BriveTro.Revit
 {
     internal static partial class Modificari
     {
-        // --- materiale și tipuri (13 iulie) --------------------------------
+        // --- materiale și tipuri --------------------------------
 
         private static Material MaterialDupaNume(Document doc, string nume)
         {
@@ -94,7 +94,7 @@ namespace BriveTro.Revit
             return $"Am făcut tipul nou „{nume}” (copia lui „{tip.Name}” cu materialul „{mat.Name}”).";
         }
 
-        // --- parametri: clasificare, măsurători, tip acoperiș (13 iulie) ---
+        // --- parametri: clasificare, măsurători, tip acoperiș ---
 
         private static (Parameter param, string sistem) ParamClasificare(Document doc, Element e, string sistem)
         {
@@ -142,7 +142,7 @@ namespace BriveTro.Revit
             return tipuri.FirstOrDefault(t => t.Name.IndexOf("Generic", StringComparison.OrdinalIgnoreCase) >= 0) ?? tipuri[0];
         }
 
-        // --- vedere: categorii, șabloane, hașuri (15 iulie) ----------------
+        // --- vedere: categorii, șabloane, hașuri ----------------
 
         private static Category CategorieDupaNume(Document doc, string nume)
         {
