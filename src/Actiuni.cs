@@ -24,7 +24,7 @@ static class Actiuni
         var niv = etaje[idx];
         // A plan whose name equals the level name, ignoring case, wins. Otherwise the plan on that
         // level with the shortest name is used.
-        var plansa = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+        var plan = new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
             .Where(v => !v.IsTemplate && v.ViewType == ViewType.FloorPlan
                      && v.GenLevel != null && v.GenLevel.Id == niv.Id && v.CanBePrinted)
             .FirstOrDefault(v => string.Equals(v.Name, niv.Nume, StringComparison.OrdinalIgnoreCase))
@@ -33,7 +33,7 @@ static class Actiuni
                          && v.GenLevel != null && v.GenLevel.Id == niv.Id && v.CanBePrinted)
                 .OrderBy(v => v.Name.Length).FirstOrDefault()
             ?? throw new InvalidOperationException("nivelul „" + niv.Nume + "” n-are niciun plan de nivel");
-        return VedereaCaPdf(doc, plansa, "planse", "Plan " + niv.Nume, "planului", "plan_etaj");
+        return VedereaCaPdf(doc, plan, "planse", "Plan " + niv.Nume, "planului", "plan_etaj");
     }
 
     /// <summary>O vedere ca PDF în %TEMP%\BriveTro\&lt;dosar&gt;, cu numele curățat; răspunsul
@@ -71,7 +71,7 @@ static class Actiuni
         // The order of preference is: the active non-template 3D view, then the printable "{3D}"
         // view, then any printable orthographic view, then any printable view, perspective
         // included.
-        var mia = (activa != null && !activa.IsTemplate ? activa : null)
+        var aleasa = (activa != null && !activa.IsTemplate ? activa : null)
             ?? new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>()
                 .Where(x => !x.IsTemplate && x.CanBePrinted).ToList()
                 .FirstOrDefault(x => x.Name == "{3D}")
@@ -80,7 +80,7 @@ static class Actiuni
                 .FirstOrDefault(x => !x.IsPerspective)
             ?? new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>()
                 .FirstOrDefault(x => !x.IsTemplate && x.CanBePrinted);
-        if (mia == null)
+        if (aleasa == null)
             throw new InvalidOperationException(
                 "proiectul n-are nicio vedere 3D: deschide o data vederea 3D implicita (View > 3D View), apoi cere din nou");
 
@@ -101,16 +101,16 @@ static class Actiuni
             HLRandWFViewsFileType = ImageFileType.PNG,
             ShadowViewsFileType = ImageFileType.PNG,
         };
-        opt.SetViewsAndSheets(new List<ElementId> { mia.Id });
+        opt.SetViewsAndSheets(new List<ElementId> { aleasa.Id });
         doc.ExportImage(opt);
         // The exported file name is not set exactly by FilePath, so the file is found by listing
         // the folder and taking the newest PNG.
         var cale = Directory.GetFiles(dir, "*.png").OrderByDescending(File.GetLastWriteTimeUtc).FirstOrDefault()
             ?? throw new IOException("Revit n-a scris imaginea vederii 3D");
-        Jurnal.Scrie("vedere_3d: „" + mia.Name + "” ca PNG");
+        Jurnal.Scrie("vedere_3d: „" + aleasa.Name + "” ca PNG");
         return new JsonScriitor().Obiect().Bool("exportat", true).Cheie("fisiere").Lista()
-            .Obiect().Text("id", mia.UniqueId).Text("nume", "Vedere 3D.png").Text("cale", cale).GataObiect()
-            .GataLista().Cheie("erori").Lista().GataLista().Text("vedere", mia.Name)
+            .Obiect().Text("id", aleasa.UniqueId).Text("nume", "Vedere 3D.png").Text("cale", cale).GataObiect()
+            .GataLista().Cheie("erori").Lista().GataLista().Text("vedere", aleasa.Name)
             .GataObiect().ToString();
     }
 
@@ -263,18 +263,18 @@ static class Actiuni
     public static string IaPlanse(Document doc, Dictionary<string, object?> p)
     {
         var toate = Planse(doc);
-        List<ViewSheet> de = toate;
+        List<ViewSheet> alese = toate;
         // An absent or empty list means all sheets. Non-string entries and unknown GUIDs are
         // dropped without an error.
         if (p.TryGetValue("planse", out var po) && po is List<object?> guide && guide.Count > 0)
         {
             var cerute = new HashSet<string>(guide.OfType<string>());
-            de = toate.Where(s => cerute.Contains(s.UniqueId)).ToList();
+            alese = toate.Where(s => cerute.Contains(s.UniqueId)).ToList();
         }
-        if (de.Count == 0) throw new InvalidOperationException("nicio plansa aleasa nu e in proiect");
+        if (alese.Count == 0) throw new InvalidOperationException("nicio plansa aleasa nu e in proiect");
         // The cap of 20 applies after filtering and in sheet-number order. Sheets beyond it are
         // left out with no entry in `erori`.
-        de = de.Take(MaxPlansePeCerere).ToList();
+        alese = alese.Take(MaxPlansePeCerere).ToList();
         var format = (JsonCititor.Text(p, "format") ?? "").Trim().ToLowerInvariant();
         // An empty or absent format means PDF.
         if (format.Length == 0) format = "pdf";
@@ -287,7 +287,7 @@ static class Actiuni
         var erori = new List<string>();
         // A failure on one sheet is recorded in `erori` and the loop continues. `exportat` stays
         // true even if every sheet fails.
-        foreach (var s in de)
+        foreach (var s in alese)
         {
             var nume = NumeFisier(s);
             var cale = Path.Combine(dir, nume + "." + format);
@@ -317,7 +317,7 @@ static class Actiuni
         }
         o.GataLista().Cheie("erori").Lista();
         foreach (var e in erori) o.Text(e);
-        Jurnal.Scrie("ia_planse: " + (de.Count - erori.Count) + " din " + de.Count + " exportate");
+        Jurnal.Scrie("ia_planse: " + (alese.Count - erori.Count) + " din " + alese.Count + " exportate");
         return o.GataLista().GataObiect().ToString();
     }
 
@@ -326,7 +326,7 @@ static class Actiuni
     public static string Cote(Document doc, Dictionary<string, object?> p)
     {
         // Nivel -> etaj (index), ca fiecare cota sa spuna de la ce etaj e.
-        var etajDeGazda = Comenzi.Etajele(doc).ToDictionary(e => e.Id, e => e.Index);
+        var etajDeNivel = Comenzi.Etajele(doc).ToDictionary(e => e.Id, e => e.Index);
         var cerut = JsonCititor.Intreg(p, "etaj");
         // `max` defaults to 300 and is clamped to 1 through 2000. For example, 0 becomes 1 and
         // 5000 becomes 2000.
@@ -339,7 +339,7 @@ static class Actiuni
             if (d is SpotDimension || d.Curve is not Line drum) continue;
             // A floor index exists only for a dimension owned by a plan view whose level is among
             // the floors. Otherwise it is written as -1.
-            int? niv = d.View is ViewPlan vp && vp.GenLevel != null && etajDeGazda.TryGetValue(vp.GenLevel.Id, out var i) ? i : (int?)null;
+            int? niv = d.View is ViewPlan vp && vp.GenLevel != null && etajDeNivel.TryGetValue(vp.GenLevel.Id, out var i) ? i : (int?)null;
             // When `etaj` is given, dimensions without a floor are excluded, because null never
             // equals a number.
             if (cerut != null && niv != cerut) continue;
@@ -351,9 +351,9 @@ static class Actiuni
             // cele doua puncte ale ei.
             var dirC = drum.Direction;
 
-            var markerPuncte = new List<XYZ>();
-            var markerValori = new List<double>();
-            var markerTexte = new List<string>();
+            var puncte = new List<XYZ>();
+            var valori = new List<double>();
+            var texte = new List<string>();
             // Segments is empty for a single-segment dimension, which uses the dimension's own
             // Value and Origin.
             if (d.Segments.Size > 0)
@@ -367,35 +367,35 @@ static class Actiuni
                     // Origin ± direction × value/2. For example, origin x=5, direction (1,0,0) and
                     // value 4 give ends at x=3 and x=7. The first segment adds both ends and later
                     // ones add only their far end, so n segments give n+1 points.
-                    if (prim) { markerPuncte.Add(sg.Origin - dirC * (sg.Value.Value / 2)); prim = false; }
-                    markerPuncte.Add(sg.Origin + dirC * (sg.Value.Value / 2));
-                    markerValori.Add(Comenzi.M(sg.Value.Value));
-                    markerTexte.Add(sg.ValueOverride ?? "");
+                    if (prim) { puncte.Add(sg.Origin - dirC * (sg.Value.Value / 2)); prim = false; }
+                    puncte.Add(sg.Origin + dirC * (sg.Value.Value / 2));
+                    valori.Add(Comenzi.M(sg.Value.Value));
+                    texte.Add(sg.ValueOverride ?? "");
                 }
             }
             else if (d.Value.HasValue)
             {
-                markerPuncte.Add(d.Origin - dirC * (d.Value.Value / 2));
-                markerPuncte.Add(d.Origin + dirC * (d.Value.Value / 2));
-                markerValori.Add(Comenzi.M(d.Value.Value)); markerTexte.Add(d.ValueOverride ?? "");
+                puncte.Add(d.Origin - dirC * (d.Value.Value / 2));
+                puncte.Add(d.Origin + dirC * (d.Value.Value / 2));
+                valori.Add(Comenzi.M(d.Value.Value)); texte.Add(d.ValueOverride ?? "");
             }
             // A dimension with no values is neither written nor counted against `max`.
-            if (markerValori.Count == 0) continue;
+            if (valori.Count == 0) continue;
 
             o.Obiect().Text("guid", d.UniqueId).Intreg("etaj", niv ?? -1).Text("vedere", d.View?.Name ?? "");
             o.Cheie("puncte").Lista();
             // Only X and Y are written, with 4 decimals. Z is dropped.
-            foreach (var pc in markerPuncte) o.Lista().Numar(Comenzi.M(pc.X), 4).Numar(Comenzi.M(pc.Y), 4).GataLista();
+            foreach (var pc in puncte) o.Lista().Numar(Comenzi.M(pc.X), 4).Numar(Comenzi.M(pc.Y), 4).GataLista();
             o.GataLista().Cheie("valori_m").Lista();
-            foreach (var vm in markerValori) o.Numar(vm, 4);
+            foreach (var vm in valori) o.Numar(vm, 4);
             o.GataLista();
             // `texte` appears only if at least one value has an override. It then has one entry
             // per value, in the same order as `valori_m`, with empty strings where there is no
             // override.
-            if (markerTexte.Any(t => t.Length > 0))
+            if (texte.Any(t => t.Length > 0))
             {
                 o.Cheie("texte").Lista();
-                foreach (var t in markerTexte) o.Text(t);
+                foreach (var t in texte) o.Text(t);
                 o.GataLista();
             }
             o.GataObiect();

@@ -100,35 +100,35 @@ namespace BriveTro.Revit
             cautate = cautate.Select(Pliaza).Where(t => t.Length > 0).Distinct().ToList();
 
             var catalog = Catalog(doc, tip);
-            var avem = new JsonScriitor().Obiect()
+            var w = new JsonScriitor().Obiect()
                 .Intreg("incarcate", catalog.Count);
 
             // Fără nimic, se întoarce mapa bibliotecii, nu zece bucăți.
             if (string.IsNullOrEmpty(id) && cautate.Count == 0)
             {
-                avem.Cheie("categorii").Lista();
+                w.Cheie("categorii").Lista();
                 // Lists at most 60 categories, largest first. Stable ordering keeps catalog order
                 // for equal counts.
                 foreach (var dosar in catalog.GroupBy(x => x.Dosar).OrderByDescending(g => g.Count()).Take(60))
                 {
-                    avem.Obiect()
+                    w.Obiect()
                         .Text("dosar", dosar.Key)
                         .Intreg("obiecte", dosar.Count())
                         .GataObiect();
                 }
                 Jurnal.Scrie($"biblioteca: {catalog.Count} tipuri, fara cautare");
-                return avem.GataLista().GataObiect().ToString();
+                return w.GataLista().GataObiect().ToString();
             }
 
             var potrivite = new List<Piesa>();
-            var ples = Pliaza(id ?? "");
+            var idPliat = Pliaza(id ?? "");
             foreach (var s in catalog)
             {
                 // With an id, keywords are ignored. A match on UniqueId or on the folded "family:
                 // type" name gets a fixed score of 100.
                 if (!string.IsNullOrEmpty(id))
                 {
-                    if (s.S.UniqueId == id || s.NumePliat == ples)
+                    if (s.S.UniqueId == id || s.NumePliat == idPliat)
                     {
                         s.Scor = 100;
                         potrivite.Add(s);
@@ -162,13 +162,13 @@ namespace BriveTro.Revit
                 .ThenBy(x => x.Nume, StringComparer.Ordinal)
                 .ToList();
 
-            avem.Intreg("potrivite", potrivite.Count)
+            w.Intreg("potrivite", potrivite.Count)
                 .Cheie("rezultate").Lista();
             // Marimile se citesc numai pentru ce se intoarce: fara asta,
             // pentru doua rezultate se atingeau cate zeci de piese.
             foreach (var s in potrivite.Take(max))
             {
-                avem.Obiect()
+                w.Obiect()
                     .Text("nume", s.Nume)
                     .Text("id", s.S.UniqueId)
                     .Text("tip", s.Tip)
@@ -177,15 +177,15 @@ namespace BriveTro.Revit
                     .Text("dosar", s.Dosar);
                 // NaN means no size was found, and the key is then left out of the reply.
                 var (la, ad) = Marime(s.S, s.Tip);
-                if (!double.IsNaN(la)) avem.Numar("a", la, 3);
-                if (!double.IsNaN(ad)) avem.Numar("b", ad, 3);
-                avem.GataObiect();
+                if (!double.IsNaN(la)) w.Numar("a", la, 3);
+                if (!double.IsNaN(ad)) w.Numar("b", ad, 3);
+                w.GataObiect();
             }
             // trunchiat is true when more matches exist than were returned.
-            avem.GataLista().Bool("trunchiat", potrivite.Count > max);
+            w.GataLista().Bool("trunchiat", potrivite.Count > max);
 
             Jurnal.Scrie($"biblioteca: {catalog.Count} tipuri, {potrivite.Count} potrivite");
-            return avem.GataObiect().ToString();
+            return w.GataObiect().ToString();
         }
 
         private static List<Piesa> Catalog(Document doc, string tip)

@@ -105,12 +105,12 @@ internal static class Cantitati {
         string Nume(ElementId id) => id == ElementId.InvalidElementId ? "(fără material)"
             : doc.GetElement(id) is Autodesk.Revit.DB.Material m ? m.Name : "";
         var rezultat = new List<(string, double, double?)>();
-        CompoundStructure? kk = doc.GetElement(e.GetTypeId())
+        CompoundStructure? structura = doc.GetElement(e.GetTypeId())
             is HostObjAttributes ho ? ho.GetCompoundStructure() : null;
-        if (kk is { LayerCount: > 0 }) {
+        if (structura is { LayerCount: > 0 }) {
             // Layers of width up to 1e-9 are dropped, so they get no row and add nothing to
             // totalLatime.
-            var straturi = kk.GetLayers().Where(s => s.Width > 1e-9).ToList();
+            var straturi = structura.GetLayers().Where(s => s.Width > 1e-9).ToList();
             double bruteFt = e.get_Parameter(BuiltInParameter.HOST_VOLUME_COMPUTED)?.AsDouble() ?? 0;
             double totalLatime = straturi.Sum(s => s.Width);
             // Grouped by material because GetMaterialVolume gives the element's whole volume for

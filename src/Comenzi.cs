@@ -558,19 +558,19 @@ internal static partial class Comenzi {
         if (z.Location is not LocationCurve lc || lc.Curve is not Line) return;
         var a = lc.Curve.GetEndPoint(0); var b = lc.Curve.GetEndPoint(1);
         if (a.DistanceTo(b) < 1e-6) return;
-        var w_ = z.Width;
+        var grosime = z.Width;
         var dir = (b - a).Normalize();
         // This is dir rotated 90 degrees counterclockwise in plan.
         var n = new XYZ(-dir.Y, dir.X, 0);
         // normala spre exterior: vine din orientarea peretelui
         var ext = z.Orientation.DotProduct(n) < 0 ? -n : n;
-        var dExt = Geo.DinExterior(z, w_);
+        var dExt = Geo.DinExterior(z, grosime);
         w.Cheie("inceput").Lista().Numar(M(a.X), 3).Numar(M(a.Y), 3).GataLista();
         w.Cheie("capat").Lista().Numar(M(b.X), 3).Numar(M(b.Y), 3).GataLista();
         w.Cheie("fete_m").Lista();
         // The two faces are the location line shifted along ext by dExt and by dExt minus the
         // width. E.g. a 0.3 m wall with dExt 0.15 gives faces at +0.15 and -0.15.
-        foreach (var d in new[] { dExt, dExt - w_ })
+        foreach (var d in new[] { dExt, dExt - grosime })
         {
             var pa = a + ext * d; var pb = b + ext * d;
             w.Lista().Lista().Numar(M(pa.X), 3).Numar(M(pa.Y), 3).GataLista()

@@ -127,14 +127,14 @@ internal static class Geo
                 if (seg == null || seg.Count == 0) continue;
                 // Only the first boundary loop is written as the ring, and the remaining loops are
                 // counted as holes.
-                var (inel, aux) = Inel(seg[0].Select(s => s.GetCurve()));
+                var (inel, areArce) = Inel(seg[0].Select(s => s.GetCurve()));
                 if (inel.Count < 3) continue;
                 j.Obiect()
                     .Text("guid", r.UniqueId).Text("tip", "zone")
                     .Intreg("etaj", Etajul(r) ?? 0)
                     .Text("nume", r.Name).Text("numar", r.Number);
                 ScrieInel(j, inel);
-                j.Bool("are_arce", aux).Intreg("goluri", seg.Count - 1).GataObiect();
+                j.Bool("are_arce", areArce).Intreg("goluri", seg.Count - 1).GataObiect();
                 scrise++;
             }
         }
@@ -203,8 +203,8 @@ internal static class Geo
     {
         var p = z.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM);
         // A missing parameter reads as 0, which is the centreline value.
-        var locuri = p?.AsInteger() ?? 0;
-        switch ((WallLocationLine)locuri)
+        var linieAmplasare = p?.AsInteger() ?? 0;
+        switch ((WallLocationLine)linieAmplasare)
         {
             case WallLocationLine.WallCenterline:
                 return g / 2;
@@ -219,7 +219,7 @@ internal static class Geo
                 try
                 {
                     var cs = z.WallType.GetCompoundStructure();
-                    if (cs != null) return g / 2 - cs.GetOffsetForLocationLine((WallLocationLine)locuri);
+                    if (cs != null) return g / 2 - cs.GetOffsetForLocationLine((WallLocationLine)linieAmplasare);
                 }
                 catch { }
                 return g / 2;
@@ -231,7 +231,7 @@ internal static class Geo
     private static (List<double[]>, bool) Inel(IEnumerable<Curve> curbe)
     {
         var inel = new List<double[]>();
-        bool aux = false;
+        bool areArce = false;
         foreach (var c in curbe)
         {
             if (c == null) continue;
@@ -241,7 +241,7 @@ internal static class Geo
             if (c is Line) pct = [c.GetEndPoint(0)];
             else
             {
-                aux = true;
+                areArce = true;
                 pct = c.Tessellate();
                 // Tessellate returns both endpoints. The last one is dropped because the next
                 // curve in the loop starts there, and at least one point is kept.
@@ -249,7 +249,7 @@ internal static class Geo
             }
             foreach (var q in pct) inel.Add([M(q.X), M(q.Y)]);
         }
-        return (inel, aux);
+        return (inel, areArce);
     }
 
     /// <summary>

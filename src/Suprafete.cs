@@ -90,7 +90,7 @@ internal static class Suprafete
 
         // Pe zona: golurile (usi/ferestre) care dau in ea, pe fiecare faza a zonelor. Un gol cu
         // ambele parti in aceeasi zona se numara o singura data.
-        var ganeti = new Dictionary<ElementId, List<(bool usa, double lat, double inal)>>();
+        var goluri = new Dictionary<ElementId, List<(bool usa, double lat, double inal)>>();
         // Doors and windows are gathered once for each distinct room phase. The From/To room of an
         // opening depends on the phase.
         foreach (var id in zone.Select(r => r.get_Parameter(BuiltInParameter.ROOM_PHASE)?.AsElementId())
@@ -110,7 +110,7 @@ internal static class Suprafete
                 foreach (var r in new[] { da, la })
                     if (r != null && !(r == la && da != null && da.Id.Equals(la.Id)))
                     {
-                        if (!ganeti.TryGetValue(r.Id, out var l)) ganeti[r.Id] = l = new();
+                        if (!goluri.TryGetValue(r.Id, out var l)) goluri[r.Id] = l = new();
                         l.Add((EUsa(fi), lat, inal));
                     }
             }
@@ -124,7 +124,7 @@ internal static class Suprafete
         {
             if (n >= ramase) break;
             double aU = 0, aF = 0, latU = 0, latF = 0;
-            if (ganeti.TryGetValue(r.Id, out var gol))
+            if (goluri.TryGetValue(r.Id, out var gol))
                 foreach (var (usa, lat, inal) in gol)
                     if (usa) { aU += lat * inal; latU += lat; } else { aF += lat * inal; latF += lat; }
             double peretiBrut = 0;
@@ -277,15 +277,15 @@ internal static class Suprafete
                 // Edge area = total solid area − top − bottom, clamped at 0.
                 double solidAria = Solide(pl).Sum(s => s.Faces.Cast<Face>().Sum(f => f.Area));
                 var pi = plan ? BuiltInParameter.FLOOR_ATTR_THICKNESS_PARAM : BuiltInParameter.ROOF_ATTR_THICKNESS_PARAM;
-                double groAsc = Comenzi.ParamLungime(pl, pi);
+                double grosime = Comenzi.ParamLungime(pl, pi);
                 // When the instance has no thickness value, the type's default thickness is used.
-                if (double.IsNaN(groAsc)) groAsc = Comenzi.ParamLungime(doc.GetElement(pl.GetTypeId()),
+                if (double.IsNaN(grosime)) grosime = Comenzi.ParamLungime(doc.GetElement(pl.GetTypeId()),
                     plan ? BuiltInParameter.FLOOR_ATTR_DEFAULT_THICKNESS_PARAM : BuiltInParameter.ROOF_ATTR_DEFAULT_THICKNESS_PARAM);
                 w.Numar("sus_m2", Comenzi.M2(sus), 3).Numar("jos_m2", Comenzi.M2(jos), 3)
                  .Numar("margini_m2", Comenzi.M2(Math.Max(0, solidAria - sus - jos)), 3)
                  .Numar("perimetru_m", Comenzi.M(Comenzi.ParamLungime(pl, BuiltInParameter.HOST_PERIMETER_COMPUTED)), 3)
                  .Numar("volum_m3", M3(Comenzi.ParamLungime(pl, BuiltInParameter.HOST_VOLUME_COMPUTED)), 3)
-                 .Numar("grosime_m", Comenzi.M(groAsc), 3)
+                 .Numar("grosime_m", Comenzi.M(grosime), 3)
                  .Text("compozit", Compozit(doc, pl));
             }
             catch { }
