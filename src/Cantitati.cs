@@ -7,7 +7,7 @@ using Autodesk.Revit.UI;
 namespace BriveTro.Revit;
 
 /// <summary>
-/// #9.80 — cantitatile de materiale ale elementelor structurale ale modelului: unde exista,
+/// Cantitatile de materiale ale elementelor structurale ale modelului: unde exista,
 /// <b>stratificat</b>. Un perete din BCA+intonach+vopsea devine TREI randuri (volum per strat), nu
 /// volumul brut o data.
 ///

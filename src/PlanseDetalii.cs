@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 namespace BriveTro.Revit;
 /// <summary>
-/// 021a: plansele unui fisier ca le-ar pune un coordonator in manifest — id + ref + nume,
+/// Plansele unui fisier ca le-ar pune un coordonator in manifest — id + ref + nume,
 /// formatul paginii si dimensiunile blocului titlu, vederile aflate pe fiecare plansa
 /// (cu scara si pozitia pe etaj) si listele/schedule-urile care au plecat acolo.
 /// Citirea e pur informativa: nimic din model nu se modifica.
@@ -164,7 +164,7 @@ internal static class PlanseDetalii
     }
 
     /// <summary>
-    /// 021f: toate vederile desenabile ale modelului (coordonatorul se orienteaza dupa ele cand omul
+    /// Toate vederile desenabile ale modelului (coordonatorul se orienteaza dupa ele cand omul
     /// spune „vederea de la …”, „planul primului etaj”), cu scara si un martor de continut:
     /// numar de pereti si acoperisuri (pe plan), numar de cote (pe etaje, sectiuni si fatade).
     /// Si view_map-ul invers: pe ce etaj e un desen pe plansa.
