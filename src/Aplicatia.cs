@@ -131,7 +131,7 @@ public class Aplicatia : IExternalApplication
         try
         {
             // The pane check runs only when sender is the UIApplication.
-            if (sender is UIApplication ua2 && ua2.GetDockablePane(PanouAsistent.Id).IsShown())
+            if (sender is UIApplication ua && ua.GetDockablePane(PanouAsistent.Id).IsShown())
                 PanouAsistent.Instanta.Porneste();
         }
         catch (Exception ex) { Jurnal.Eroare("panou.pornire", ex); }

@@ -312,12 +312,12 @@ internal static class Bulina
         if (sigla != null)
             linie.Children.Add(new Ellipse { Width = 28, Height = 28, Margin = new Thickness(0, 0, 10, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Top, Fill = new ImageBrush(sigla) });
-        var text2 = new StackPanel { MaxWidth = 280 };
-        text2.Children.Add(new System.Windows.Controls.TextBlock { Text = "Brivetro", FontWeight = FontWeights.SemiBold,
+        var coloana = new StackPanel { MaxWidth = 280 };
+        coloana.Children.Add(new System.Windows.Controls.TextBlock { Text = "Brivetro", FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 2) });
-        text2.Children.Add(new System.Windows.Controls.TextBlock { Text = text, TextWrapping = TextWrapping.Wrap,
+        coloana.Children.Add(new System.Windows.Controls.TextBlock { Text = text, TextWrapping = TextWrapping.Wrap,
             Foreground = new SolidColorBrush(Color.FromRgb(55, 65, 81)) });
-        linie.Children.Add(text2);
+        linie.Children.Add(coloana);
         var bula = new Border
         {
             Background = Brushes.White, CornerRadius = new CornerRadius(10),

@@ -242,21 +242,21 @@ namespace BriveTro.Revit
 
         public static void Opreste(bool laRevedere)
         {
-            Thread aflus;
+            Thread fir;
             string sesiune = "";
             lock (Lacat)
             {
-                aflus = _fir;
+                fir = _fir;
                 _opreste = true;
                 // Cancelling wakes Doarme and aborts the request in flight, so Join does not wait
                 // out a 40 s poll.
                 if (_anulare != null) _anulare.Cancel();
             }
 
-            if (aflus == null) return;
+            if (fir == null) return;
             // Waits at most 5 s. The session is cleared and _fir released even if the thread is
             // still running.
-            aflus.Join(5000);
+            fir.Join(5000);
 
             lock (Lacat)
             {
