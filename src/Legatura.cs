@@ -622,7 +622,7 @@ namespace BriveTro.Revit
             string cale = JsonCititor.Text(d, "cale"), nume = JsonCititor.Text(d, "nume_fisier");
             byte[] date = SablonRte.Citeste(cale);
             // An empty file is rejected, and so is one over 90 MiB (94,371,840 bytes).
-            if (date.Length == 0 || date.Length > 90L * 1024 * 1024)
+            if (date.Length == 0 || date.Length > SablonRte.MaxOcteti)
                 throw new InvalidOperationException(nume + ": fisierul nu s-a putut citi");
             Raspuns rsp = CereOcteti(c, cheia, "/archicad/sablon-tpl?sesiune=" + Uri.EscapeDataString(sesiune)
                                      + "&comanda=" + Uri.EscapeDataString(comanda) + "&nume=" + Uri.EscapeDataString(nume), date, 180000, stop);

@@ -104,7 +104,7 @@ internal static class Plan
     private static (string Info, string Titlu, HashSet<string> Tipuri, HashSet<int> Etaje, int MaxElemente, int Minute) Citeste(
         Autodesk.Revit.DB.Document doc, Dictionary<string, object> p)
     {
-        var titlu = Taie(JsonCititor.Text(p, "titlu"), MinuteLimita);
+        var titlu = Taie(JsonCititor.Text(p, "titlu"), 120);
         var cerere = Taie(JsonCititor.Text(p, "cererea_omului"), 300);
         if (titlu.Length == 0)
             throw new ArgumentException("planul are nevoie de `titlu`");
@@ -112,7 +112,7 @@ internal static class Plan
             throw new ArgumentException("planul are nevoie de `cererea_omului`: ce a cerut omul, cuvant cu cuvant");
 
         var pasi = p.TryGetValue("pasi", out var lp) && lp is List<object> ps
-            ? ps.OfType<string>().Where(x => x.Trim().Length > 0).Select(x => Taie(x, MaxElementeLimita)).ToList()
+            ? ps.OfType<string>().Where(x => x.Trim().Length > 0).Select(x => Taie(x, 200)).ToList()
             : new List<string>();
         if (pasi.Count == 0)
             throw new ArgumentException("planul are nevoie de `pasi`: ce vei face, pe rind, in cuvinte pentru om");
