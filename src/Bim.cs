@@ -1,4 +1,4 @@
-// BriveTro.Revit/CerereIfc.cs — exportul IFC al modelului, fără fereastra Revit.
+// Bim.cs — exportul IFC al modelului, fără fereastra Revit.
 //
 // Exportul IFC merge sub o tranzacție deschisă, care se anulează la final:
 // exportatorul IFC atinge documentul, iar în afara unei tranzacții Revit

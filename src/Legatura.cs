@@ -349,7 +349,7 @@ namespace BriveTro.Revit
         {
             string proiect, amprenta;
             // The flag is cleared under the same lock as the read, so the salut itself counts as
-            // announcing this project. "trimis" lets step 1b skip sending the same
+            // announcing this project. "trimis" lets Bucla skip sending the same
             // proiect|amprenta again.
             lock (Lacat) { proiect = _proiect; amprenta = _amprenta; _proiectSchimbat = false; }
             trimis = proiect + "|" + amprenta;
@@ -389,7 +389,7 @@ namespace BriveTro.Revit
                 {
                     if (sesiune.Length == 0)
                     {
-                        // 1. salut
+                        // salut
                         Raspuns r = Cere(c, cheia, "POST", "/archicad/salut", CorpSalut(out trimis), 30000, stop);
                         if (r.Anulat) break;
                         if (_opreste) break;
@@ -437,7 +437,7 @@ namespace BriveTro.Revit
                         continue;
                     }
 
-                    // 1b. proiectul deschis s-a schimbat
+                    // proiectul deschis s-a schimbat
                     string trupActualizare = null;
                     string cheieNouaP = null;
                     lock (Lacat)
@@ -465,10 +465,10 @@ namespace BriveTro.Revit
                         trimis = cheieNouaP;
                     }
 
-                    // 1c. erorile din jurnal
+                    // erorile din jurnal
                     TrimiteErorile(c, cheia, stop);
 
-                    // 2. aștept comanda
+                    // aștept comanda
                     Raspuns g = Cere(c, cheia, "GET", "/archicad/asteapta?sesiune=" + Uri.EscapeDataString(sesiune), null, 40000, stop);
                     if (g.Anulat) break;
                     if (_opreste) break;

@@ -7,9 +7,9 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 namespace BriveTro.Revit;
 /// <summary>
-/// 019a: sablonul de proiect al proiectantului (.rte) se duce in Brivetro, in contul lui,
+/// Sablonul de proiect al proiectantului (.rte) se duce in Brivetro, in contul lui,
 /// ca fisierul casei, si de acolo apasa lui Revit: proiect nou care porneste din sablon.
-/// Acelasi dialog si acelasi ADAOS ca 015a.
+/// Acelasi dialog (Fisiere.Intreaba) si acelasi ADAOS ca la celelalte fisiere.
 /// </summary>
 internal static class SablonRte
 {
