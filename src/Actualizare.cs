@@ -58,7 +58,7 @@ internal static class Actualizare
             if (!raspuns.TryGetValue("actualizare", out var a) || a is not Dictionary<string, object?> d) return;
             var versiune = JsonCititor.Text(d, "versiune");
             // An empty version, or one not strictly newer than the running 0.9.2, is ignored.
-            if (versiune.Length == 0 || !MaiNoua(versiune, "0.9.2")) return;
+            if (versiune.Length == 0 || !MaiNoua(versiune, Legatura.VersiuneAddin)) return;
             lock (Lacat)
             {
                 // After a successful install, or for a version already asked about, no second
@@ -71,7 +71,7 @@ internal static class Actualizare
                 _sha = JsonCititor.Text(d, "sha256").ToLowerInvariant();
                 _semnatura = JsonCititor.Text(d, "semnatura");
             }
-            Jurnal.Scrie($"actualizare: serverul ofera {versiune} (am 0.9.2)");
+            Jurnal.Scrie($"actualizare: serverul ofera {versiune} (am {Legatura.VersiuneAddin})");
             // The TaskDialog must run in a Revit API context, which the ExternalEvent provides.
             _intreaba?.Raise();
         }
@@ -227,7 +227,7 @@ internal static class Actualizare
             var d = new TaskDialog("Brivetro")
             {
                 MainInstruction = "Există o versiune nouă a add-in-ului Brivetro",
-                MainContent = $"Versiunea {versiune} (ai 0.9.2). O descarc și o instalez acum; " +
+                MainContent = $"Versiunea {versiune} (ai {Legatura.VersiuneAddin}). O descarc și o instalez acum; " +
                               "intră la următoarea pornire a lui Revit. Fișierul e verificat " +
                               "(semnătura Brivetro) înainte de instalare.",
                 CommonButtons = TaskDialogCommonButtons.Cancel,

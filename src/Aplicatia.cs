@@ -27,7 +27,7 @@ public class Aplicatia : IExternalApplication
             // the Revit year.
             Legatura.VersiuneRevit = $"{app.ControlledApplication.VersionNumber} " +
                                      $"(build {app.ControlledApplication.VersionBuild})";
-            Jurnal.Scrie($"pornire: Revit {Legatura.VersiuneRevit}, add-in 0.9.2");
+            Jurnal.Scrie($"pornire: Revit {Legatura.VersiuneRevit}, add-in {Legatura.VersiuneAddin}");
             Executor.Initializeaza();
             Bulina.Porneste(app);
             // The ExternalEvent in Actualizare is created here, inside OnStartup, before Legatura
@@ -212,7 +212,7 @@ public class ComandaStare : IExternalCommand
         var d = new TaskDialog("Brivetro")
         {
             MainInstruction = "Legătura: " + Legatura.Stare,
-            MainContent = $"Add-in 0.9.2, Revit {Legatura.VersiuneRevit}\n" +
+            MainContent = $"Add-in {Legatura.VersiuneAddin}, Revit {Legatura.VersiuneRevit}\n" +
                           $"Dosarul: {(Legatura.Dosar.Length > 0 ? Legatura.Dosar : "nelegat")}" +
                           (plan.Length > 0 ? $"\nPlanul AI-ului: {plan}" : "") +
                           $"\n\nJurnal: {Jurnal.Cale}",
