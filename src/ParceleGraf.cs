@@ -300,8 +300,8 @@ internal static class ParceleGraf
             // the longer side's line. For a = (10,0) and b = (10,0.05): 0.5 / 10 = 0.05, which is
             // no corner when tol is 0.1. A reversal (negative dot product) still counts as a
             // corner.
-            bool tasat = Math.Abs(ax * by - ay * bx) / Math.Max(lungA, lungB) <= tol && ax * bx + ay * by >= 0;
-            if (!tasat) c++;
+            bool coliniar = Math.Abs(ax * by - ay * bx) / Math.Max(lungA, lungB) <= tol && ax * bx + ay * by >= 0;
+            if (!coliniar) c++;
         }
         // A fully collinear or tiny polygon still reports 3.
         return Math.Max(c, 3);
