@@ -398,18 +398,18 @@ internal static partial class Modificari
                 // The pattern is edited as a value and only takes effect through SetLinePattern.
                 // The element name is then assigned only if it still differs.
                 var lp = ep.GetLinePattern();
-                if (T(p, "nume_nou") is { } numeNou2)
+                if (T(p, "nume_nou") is { } numeTiparNou)
                 {
-                    lp.Name = numeNou2;
+                    lp.Name = numeTiparNou;
                 }
                 if (Liniute(p) is { } noi)
                 {
                     lp.SetSegments(noi);
                 }
                 ep.SetLinePattern(lp);
-                if (T(p, "nume_nou") is { } rname && ep.Name != rname)
+                if (T(p, "nume_nou") is { } numeTiparCerut && ep.Name != numeTiparCerut)
                 {
-                    ep.Name = rname;
+                    ep.Name = numeTiparCerut;
                 }
                 break;
             case "hasuri":
